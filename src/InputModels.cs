@@ -1,0 +1,10 @@
+namespace ScreenReaderTool;
+
+
+internal enum ReadingKind
+{
+    MenuItem,
+    Sentence,
+    Paragraph,
+    Unavailable
+}

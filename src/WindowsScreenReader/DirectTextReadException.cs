@@ -1,0 +1,6 @@
+namespace ScreenReaderTool;
+
+internal sealed class DirectTextReadException : Exception
+{
+    internal DirectTextReadException(string message, Exception inner) : base(message, inner) { }
+}
