@@ -63,7 +63,7 @@ internal static class LiveChemistryVerification
         {
             try
             {
-                await usage.FlushAsync(timeout.Token, final: true);
+                await usage.FlushAsync(timeout.Token, force: true);
             }
             catch
             {
@@ -236,7 +236,7 @@ internal static class LiveChemistryVerification
                     "elapsed ms=" + playbackClock.ElapsedMilliseconds);
             }
             stage = "usage";
-            await usage.FlushAsync(timeout.Token, final: true);
+            await usage.FlushAsync(timeout.Token, force: true);
             lines.Add(usage.Store.ReadyCount == 0
                 ? "PASS: Existing usage reporting acknowledged"
                 : "INFO: Usage retained for retry");
@@ -260,7 +260,7 @@ internal static class LiveChemistryVerification
                 {
                     using var flushTimeout = new CancellationTokenSource(
                         TimeSpan.FromSeconds(10));
-                    await usage.FlushAsync(flushTimeout.Token, final: true);
+                    await usage.FlushAsync(flushTimeout.Token, force: true);
                 }
                 catch
                 {

@@ -21,6 +21,7 @@ internal sealed class DirectReadingSequence
     private DirectSentence? _last;
     public DirectSentence? First { get; set; }
     private bool _initial = true;
+    private readonly Dictionary<string, DirectSentence> _streamed = [];
 
     public DirectReadingSequence(
         Automation.AutomationElement element,
@@ -307,6 +308,28 @@ internal sealed class DirectReadingSequence
         return bounds;
     }
 
+    // The sentence handed out under a text, as the played-sentence callback names it.
+    private DirectSentence? Sentence(string text)
+    {
+        lock (_streamed) return _streamed.TryGetValue(text, out DirectSentence? sentence) ? sentence : null;
+    }
+
+    /// <summary>The sentence's bounds when it is visible as one rectangle.</summary>
+    public bool TryGetRectangle(string text, out Rect bounds)
+    {
+        IReadOnlyList<Rect> lines = Sentence(text) is { } sentence ? VisibleBounds(sentence) : [];
+        bounds = lines.Count == 1 ? lines[0] : Rect.Empty;
+        return lines.Count == 1;
+    }
+
+    /// <summary>The envelope of the sentence's visible lines.</summary>
+    public bool TryGetLines(string text, out Rect bounds)
+    {
+        IReadOnlyList<Rect> lines = Sentence(text) is { } sentence ? VisibleBounds(sentence) : [];
+        bounds = lines.Aggregate(Rect.Empty, Rect.Union);
+        return lines.Count > 0;
+    }
+
     public async IAsyncEnumerable<BufferedText> Stream(
         int maxChunkChars,
         int maxSpokenChars,
@@ -321,6 +344,7 @@ internal sealed class DirectReadingSequence
         {
             token.ThrowIfCancellationRequested();
             DirectSentence current = sentence;
+            lock (_streamed) _streamed[current.Text] = current;
             string[] chunks = TextChunker.SplitIntoNaturalChunks(current.Text, maxChunkChars)
                 .ToArray();
             int total = chunks.Sum(c => c.Length + (c.Length < maxChunkChars ? 1 : 0));

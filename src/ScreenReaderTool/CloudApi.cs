@@ -412,3 +412,12 @@ VALUES($ref,$session,$owner,$tokens,$chars,0,1,$writer,$pid,$start,$created,$sec
         return safe;
     }
 }
+
+internal sealed class PendingUsageBatch
+{
+    public string Owner { get; set; }
+    public string? Credential { get; set; }
+    public string? InstallId { get; set; }
+    public UsageBatchReport[] Reports { get; set; }
+    public int StoredRowCount { get; set; }
+}

@@ -52,7 +52,7 @@ internal static class LiveBackendVerification
 
             reporter = new UsageReporter(api, Path.Combine(AppPaths.DataDirectory,
                 "live-verification", "usage-outbox.sqlite3"), false);
-            await reporter.FlushAsync(cancellationToken: cancellation.Token);
+            await reporter.FlushAsync(cancellation: cancellation.Token);
             if (reporter.Store.ReadyCount != 0)
                 throw new NorriRiaApiException("PROVIDER_UNAVAILABLE");
 
@@ -160,7 +160,7 @@ internal static class LiveBackendVerification
             }
 
             phase = "usage/report";
-            await reporter.FlushAsync(cancellationToken: cancellation.Token);
+            await reporter.FlushAsync(cancellation: cancellation.Token);
             if (reporter.Store.ReadyCount != 0)
                 throw new NorriRiaApiException(reporter.LastFailureCode ?? "PROVIDER_UNAVAILABLE");
             lines.Add("PASS: Real usage acknowledged; client sent counts without prices");
@@ -176,7 +176,7 @@ internal static class LiveBackendVerification
                 {
                     using var deliveryCancellation = new CancellationTokenSource(10000);
                     await reporter.StopWorkerAsync(deliveryCancellation.Token);
-                    await reporter.FlushAsync(cancellationToken: deliveryCancellation.Token);
+                    await reporter.FlushAsync(cancellation: deliveryCancellation.Token);
                 }
                 catch { }
                 reporter.Dispose();

@@ -27,7 +27,7 @@ internal static class LiveMathVerification
             bootstrap.Voices = await api.VoicesAsync(credential!, timeout.Token);
             var voice = bootstrap.Voices.FirstOrDefault(v => v.Default)?.Id ?? bootstrap.Voices.First().Id;
 
-            usage = new UsageReporter(api, Path.Combine(AppPaths.DataDirectory, "math-verification", "usage-outbox.sqlite3"), serviceWorker: false);
+            usage = new UsageReporter(api, Path.Combine(AppPaths.DataDirectory, "math-verification", "usage-outbox.sqlite3"), startWorker: false);
             var observedOpenAi = new ObservedOpenAi();
             long audioBytes = 0;
             reader = new ReadSessionManager(api, observedOpenAi, new ElevenLabsStreamingClient(), () => new SilentPlayback(count => audioBytes += count), usage);

@@ -29,7 +29,7 @@ internal sealed class OpenAiRealtimeTextClient(Func<Uri, string, CancellationTok
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token); timeout.CancelAfter(timeoutMs);
         try { return await _events!.Reader.ReadAsync(timeout.Token); }
-        catch (ChannelClosedException ex) { throw ex.InnerException as NorriRiaApiException ?? new NorriRiaApiException("SESSION_EXPIRED", isTimeout: false); }
+        catch (ChannelClosedException ex) { throw ex.InnerException as NorriRiaApiException ?? new NorriRiaApiException("SESSION_EXPIRED"); }
     }
     public async Task ConnectAsync(OpenAiSessionConfig config, int timeoutMs, CancellationToken token)
     {
@@ -63,7 +63,7 @@ internal sealed class OpenAiRealtimeTextClient(Func<Uri, string, CancellationTok
 
     async IAsyncEnumerable<string> GenerateAsync(object content, string instructions, OpenAiSessionConfig config, int timeoutMs, [EnumeratorCancellation] CancellationToken cancellation, bool spelling = false)
     {
-        if (!IsOpen) throw new NorriRiaApiException("SESSION_EXPIRED", isTimeout: false);
+        if (!IsOpen) throw new NorriRiaApiException("SESSION_EXPIRED");
         config.ReceivedUsage.Clear();
         var socket = _socket!;
         var items = new List<object>();
@@ -85,13 +85,13 @@ internal sealed class OpenAiRealtimeTextClient(Func<Uri, string, CancellationTok
             var root = await Event(timeoutMs, cancellation);
             var type = root.GetProperty("type").GetString();
             if (type == "error") throw JsonSocket.ProviderError(root);
-            if (type is "response.output_audio.delta" or "response.audio.delta") throw new NorriRiaApiException("PROVIDER_UNAVAILABLE", isTimeout: false);
+            if (type is "response.output_audio.delta" or "response.audio.delta") throw new NorriRiaApiException("PROVIDER_UNAVAILABLE");
             if (type is "response.output_text.delta" or "response.text.delta") { yield return root.GetProperty("delta").GetString()!; continue; }
             if (type != "response.done") continue;
             var response = root.GetProperty("response");
             if (response.TryGetProperty("usage", out var usage)) foreach (var key in new[] { "input_tokens", "output_tokens", "total_tokens" })
                 if (usage.TryGetProperty(key, out var value) && value.TryGetInt64(out var count) && count >= 0) config.ReceivedUsage[key] = count;
-            if (response.GetProperty("status").GetString() != "completed") throw new NorriRiaApiException("PROVIDER_UNAVAILABLE", isTimeout: false);
+            if (response.GetProperty("status").GetString() != "completed") throw new NorriRiaApiException("PROVIDER_UNAVAILABLE");
             break;
         }
     }

@@ -40,7 +40,7 @@ internal static class LiveScribeVerification
             var startup = await VerificationAccess.ResolveAsync(api, ident, timeout.Token);
             credential = ident.LoadDeviceToken()!;
             lines.Add("ACCESS: " + startup.Mode);
-            usage = new(api, Path.Combine(AppPaths.DataDirectory, "scribe-verification", "usage-outbox.sqlite3"), enabled: false);
+            usage = new(api, Path.Combine(AppPaths.DataDirectory, "scribe-verification", "usage-outbox.sqlite3"), startWorker: false);
             stage = "public Danish test audio";
             startup.Voices = await api.VoicesAsync(credential, timeout.Token);
             string voice = startup.Voices.FirstOrDefault(v => v.Default)?.Id ?? startup.Voices.First().Id;
@@ -90,7 +90,7 @@ internal static class LiveScribeVerification
             Check(scribeRow is not null && scribeRow.ScribeSeconds == 12 && Guid.TryParse(scribeRow.ClientRef, out _),
                 "Durable Scribe row contains only counters and dedup UUID");
             stage = "usage/report";
-            await usage.FlushAsync(timeout.Token, allowClaimedRetry: true);
+            await usage.FlushAsync(timeout.Token, force: true);
             Check(usage.Store.ReadyCount == 0, "Real mixed read/Scribe batch acknowledged by backend");
         }
         catch (NorriRiaApiException ex) { lines.Add("FAIL: " + stage + " code=" + ex.Code + (ex.HttpStatusCode is null ? "" : " HTTP=" + ex.HttpStatusCode)); Environment.ExitCode = 1; }
@@ -103,7 +103,7 @@ internal static class LiveScribeVerification
             reader?.Dispose();
             if (usage is not null)
             {
-                try { using CancellationTokenSource drain = new(10_000); await usage.FlushAsync(drain.Token, allowClaimedRetry: true); }
+                try { using CancellationTokenSource drain = new(10_000); await usage.FlushAsync(drain.Token, force: true); }
                 catch { }
                 usage.Dispose();
             }

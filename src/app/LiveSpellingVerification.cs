@@ -23,7 +23,7 @@ internal static class LiveSpellingVerification
             var credential = identity.LoadDeviceToken()!;
             access.Voices = await api.VoicesAsync(credential, timeout.Token);
             var voice = access.Voices.First(v => v.Default).Id;
-            usage = new(api, Path.Combine(AppPaths.DataDirectory, "spelling-verification", "usage-outbox.sqlite3"), enabled: false);
+            usage = new(api, Path.Combine(AppPaths.DataDirectory, "spelling-verification", "usage-outbox.sqlite3"), startWorker: false);
             manager = new(api, new(), new(), () => throw new InvalidOperationException("Spelling must not start playback"), usage);
             (string label, string input, string expected)[] cases =
             [
@@ -45,7 +45,7 @@ internal static class LiveSpellingVerification
                 lines.Add("PASS: " + label);
             }
             stage = "usage";
-            await usage.FlushAsync(timeout.Token, allowClaimedRetry: true);
+            await usage.FlushAsync(timeout.Token, force: true);
             lines.Add(usage.Store.ReadyCount == 0 ? "PASS: Measured usage acknowledged" : "INFO: Usage retained for retry");
         }
         catch (NorriRiaApiException ex) { lines.Add("FAIL: " + stage + " code=" + ex.Code); Environment.ExitCode = 1; }
@@ -53,7 +53,7 @@ internal static class LiveSpellingVerification
         finally
         {
             manager?.Dispose();
-            if (usage is not null) { try { using CancellationTokenSource close = new(10000); await usage.FlushAsync(close.Token, allowClaimedRetry: true); } catch { } usage.Dispose(); }
+            if (usage is not null) { try { using CancellationTokenSource close = new(10000); await usage.FlushAsync(close.Token, force: true); } catch { } usage.Dispose(); }
             api?.Dispose();
             File.WriteAllLines(Path.Combine(AppContext.BaseDirectory, "verification-live-spelling.txt"), lines);
         }

@@ -442,7 +442,7 @@ internal sealed partial class MainWindow : Window
                 {
                     if (_reader is not null) await _reader.QuiesceAsync(flushTimeout.Token);
                     await _scribeFinalization.WaitAsync(flushTimeout.Token);
-                    await _usage.FlushAsync(flushTimeout.Token, activationHandoff: true);
+                    await _usage.FlushAsync(flushTimeout.Token, force: true);
                 }
                 catch { }
             }

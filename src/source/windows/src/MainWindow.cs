@@ -107,7 +107,7 @@ internal sealed partial class MainWindow : Window
         }
         try
         {
-            _usage = new UsageReporter(_backend, enabled: true, legacyInstallId: _identity.LegacyInstallId);
+            _usage = new UsageReporter(_backend, startWorker: true, legacyInstallId: _identity.LegacyInstallId);
         }
         catch
         {
