@@ -9,7 +9,7 @@ internal static class AppPaths
     {
         get
         {
-            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorriRia");
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "NorriRia");
             Directory.CreateDirectory(path);
             return path;
         }

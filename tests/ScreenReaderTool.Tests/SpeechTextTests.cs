@@ -4,13 +4,62 @@ namespace ScreenReaderTool.Tests;
 
 public sealed class SpeechTextTests
 {
-    private static string[] Sentences(string text) =>
-        DigitalSentenceParser.Spans(text).Select(span => text[span.Start..span.End]).ToArray();
+    [Theory]
+    [InlineData("f(x)=3x−7", "ef af eks er lig med tre gange eks minus syv")]
+    [InlineData("Bestem f(2), og løs f(x)=17.", "Bestem ef af to, og løs ef af eks er lig med sytten.")]
+    [InlineData("P(0,8) og √9", "punkt pe med koordinaterne nul og otte og kvadratroden af ni")]
+    [InlineData("x² ≤ 2,5", "eks i anden mindre end eller lig med to komma fem")]
+    [InlineData("Kl. 09.00. Opgave 2 er på side 7.", "Kl. 09.00. Opgave 2 er på side 7.")]
+    public void MathIsSpokenAsDanishMathSpeechAndProseIsKept(string text, string spoken) =>
+        Assert.Equal(spoken, MathSpeech.Normalize(text));
+
+    [Theory]
+    [InlineData("Vand er H2O.", "Vand er hå to, o.")]
+    [InlineData("Salt er NaCl og ilt er O₂.", "Salt er en a, se el og ilt er o to.")]
+    [InlineData("Glukose C6H12O6 i USA og CO2-udslip.", "Glukose se seks, hå tolv, o seks i USA og CO2-udslip.")]
+    public void ChemicalFormulasAreSpelledOutButWordsAreNot(string text, string spoken) =>
+        Assert.Equal(spoken, ChemicalFormulaReader.Prepare(text));
+
+    [Fact]
+    public void ChunksFollowSentencesAndClausesWithinTheLimit()
+    {
+        Assert.Equal(["Vi mødes kl. 8 på skolen.", "Tag fx. madpakke med!"],
+            TextChunker.SplitIntoNaturalChunks("Vi mødes kl. 8 på skolen. Tag fx. madpakke med!", 600));
+        Assert.Equal(["Først det ene,", "så det andet og til sidst", "det tredje"],
+            TextChunker.SplitIntoNaturalChunks("Først det ene, så det andet og til sidst det tredje", 26));
+        Assert.Equal(["Afsnit et", "Afsnit to"], TextChunker.SplitIntoNaturalChunks("Afsnit et\r\n\r\nAfsnit to", 600));
+    }
+
+    [Fact]
+    public void PreBufferHoldsShortSentencesUntilTheirFlushTime()
+    {
+        var buffer = new TextPreBuffer(new StreamingConfig());
+        Assert.Empty(buffer.Append("Hej. ", 0));
+        Assert.Empty(buffer.Append("Det er f.eks. ", 100));
+        var due = Assert.Single(buffer.Tick(600));
+        Assert.Equal(("Hej. ", true), (due.Text, due.CompleteSentence));
+        var rest = Assert.Single(buffer.Complete(650));
+        Assert.Equal(("Det er f.eks. ", false), (rest.Text, rest.CompleteSentence));
+
+        var tagged = new TextPreBuffer(new StreamingConfig { MaxChunkChars = 50, PrebufferMinChars = 10 }, "[slowly] ".Length);
+        Assert.All(tagged.Append(new string('a', 30) + " " + new string('b', 30), 0), part => Assert.True(part.Text.Length <= 41));
+        Assert.Throws<NorriRiaApiException>(() => new TextPreBuffer(new StreamingConfig { MaxChunkChars = 20 }));
+    }
+
+    [Fact]
+    public void SentenceNavigatorStartsAtTheSentenceAroundTheOffset()
+    {
+        const string text = "Første sætning. Anden sætning!\nTredje";
+        Assert.Equal(text.IndexOf("Anden", StringComparison.Ordinal), SentenceNavigator.StartAt(text, text.IndexOf("sætning!", StringComparison.Ordinal)));
+        Assert.Equal(text.IndexOf("Tredje", StringComparison.Ordinal), SentenceNavigator.StartAt(text, text.Length));
+        Assert.Equal(0, SentenceNavigator.StartAt(text, 3));
+    }
 
     [Fact]
     public void DigitalSentencesEndAtPunctuationAndLineBreaksButNotAbbreviations()
     {
-        Assert.Equal(["Vi kører kl. 8 fx. i bus.", "Kommer du?", "•", "Overskrift", "Sidste del uden punktum"],
-            Sentences("Vi kører kl. 8 fx. i bus.  Kommer du?\r•\nOverskrift\n\nSidste del uden punktum"));
+        const string text = "Vi kører kl. 8 fx. i bus.  Kommer du?\r•\nOverskrift\n\nSidste del uden punktum ";
+        Assert.Equal(["Vi kører kl. 8 fx. i bus.", "Kommer du?", "•", "Overskrift", "Sidste del uden punktum "],
+            DigitalSentenceParser.Spans(text).Select(span => text[span.Start..span.End]));
     }
 }
