@@ -5,6 +5,7 @@ namespace ScreenReaderTool;
 /// <summary>
 /// Finds the sentences of text read from a document: each sentence ends at sentence
 /// punctuation (as TextChunker splits sentences), at a line or paragraph break, or at the end of the text.
+/// A single line break followed by a lower-case letter only wraps the sentence.
 /// </summary>
 internal static class DigitalSentenceParser
 {
@@ -13,9 +14,11 @@ internal static class DigitalSentenceParser
     public static IEnumerable<Span> Spans(string text)
     {
         int start = 0;
-        foreach (Match ending in Regex.Matches(text, @"[.!?]+[\""”»’')\]]*(?=\s|$)|[\r\n\v\f\u2028\u2029]"))
+        foreach (Match ending in Regex.Matches(text, @"[.!?]+[\""”»’')\]]*(?=\s|$)|\r\n?|[\n\v\f\u2028\u2029]"))
         {
             if (ending.Value[0] == '.' && !EndsSentence(text, ending)) continue;
+            int after = ending.Index + ending.Length;
+            if (char.IsWhiteSpace(ending.Value[0]) && after < text.Length && char.IsLower(text[after])) continue;
             int end = char.IsWhiteSpace(ending.Value[0]) ? ending.Index : ending.Index + ending.Length;
             Span? span = Trimmed(text, start, end);
             if (span is not null) yield return span.Value;

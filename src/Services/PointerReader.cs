@@ -36,7 +36,7 @@ internal sealed class PointerReader : IPointerReader
             var tooltip = TooltipReader.AtPoint(x, y, _allowOwnProcess);
             var element = tooltip?.Element ?? AutomationElement.FromPoint(new Point(x, y));
             var monitor = Forms.Screen.FromPoint(new System.Drawing.Point(x, y)).Bounds;
-            var popupWindow = tooltip?.Window ?? NativeMenuReader.WindowAt(x, y);
+            var popupWindow = tooltip?.Handle ?? NativeMenuReader.WindowAt(x, y);
             if (tooltip is null && element is not null && element.Current.NativeWindowHandle != 0)
                 popupWindow = NativeMenuReader.RootOf(new nint(element.Current.NativeWindowHandle));
             var capture = monitor;
@@ -257,7 +257,7 @@ internal sealed class PointerReader : IPointerReader
         return new AccessibleReading(null, false, null);
     }
 
-    private static bool IsActionable(ControlType type) => type == ControlType.Button || type == ControlType.MenuItem ||
+    internal static bool IsActionable(ControlType type) => type == ControlType.Button || type == ControlType.MenuItem ||
         type == ControlType.TabItem || type == ControlType.ListItem || type == ControlType.TreeItem ||
         type == ControlType.Hyperlink || type == ControlType.CheckBox || type == ControlType.RadioButton ||
         type == ControlType.ComboBox || type == ControlType.SplitButton;

@@ -1,0 +1,40 @@
+using ScreenReaderTool;
+using Xunit;
+
+namespace ScreenReaderTool.Tests;
+
+public sealed class PointerTextTests
+{
+    [Theory]
+    [InlineData("Dette er en løs sætning.", true)]
+    [InlineData("Hvad sker der nu? Mere", true)]
+    [InlineData("Arkiv Rediger Vis Hjælp", false)]
+    [InlineData("Gem som.pdf", false)]
+    [InlineData("Hjælp.", false)]
+    [InlineData("  ", false)]
+    public void ProseNeedsWordsEndingInSentencePunctuation(string text, bool prose) =>
+        Assert.Equal(prose, PointerReader.LooksLikeProse(text));
+
+    [Fact]
+    public void ControlLabelsDropShortcutsNeighboursAndIconGlyphs()
+    {
+        Assert.Equal("Hjælp", PointerReader.FirstControlLine("Hjælp\tF1\nAndre funktioner"));
+        Assert.Equal("Gem", PointerReader.FirstControlLine("\uE8A5 Gem"));
+        Assert.Null(PointerReader.FirstControlLine(new string('a', 101) + "\nKort"));
+        Assert.Null(PointerReader.FirstControlLine(null));
+        Assert.Equal("Åbn", PointerReader.CleanControlLabel(" Åbn\u0001 "));
+        Assert.Null(PointerReader.CleanControlLabel("\uE8A5"));
+        Assert.Null(PointerReader.CleanControlLabel("— · —"));
+    }
+
+    [Fact]
+    public void WordSelectionRulesHold() => WordSpellingVerification.CheckRules((ok, message) => Assert.True(ok, message));
+
+    [Fact]
+    public void WrappedDocumentLinesStayInTheirSentence()
+    {
+        const string text = "Opgaver inden for kernestoffet\nandre emner kan inddrages.\r\nPrøven er todelt. Ved første delprøve\r\nformelsamling.\nEfter";
+        Assert.Equal(["Opgaver inden for kernestoffet\nandre emner kan inddrages.", "Prøven er todelt.", "Ved første delprøve\r\nformelsamling.", "Efter"],
+            DigitalSentenceParser.Spans(text).Select(span => text[span.Start..span.End]));
+    }
+}
