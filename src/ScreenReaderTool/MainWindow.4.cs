@@ -307,7 +307,7 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private async Task PrepareAndRunInstallerAsync()
+    private async Task TryInstallPendingUpdateAsync()
     {
         if (_pendingUpdate == null || _updatePackage == null || _installingUpdate || _disposing)
             return;
