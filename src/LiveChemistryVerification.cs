@@ -55,8 +55,7 @@ internal static class LiveChemistryVerification
                 null,
                 null,
                 timeout.Token,
-                onText: null,
-                prefetchAsync: (limit, total, ct) => LimitedStreamAsync(limit, total, ct));
+                directText: (limit, total, ct) => LimitedStreamAsync(limit, total, ct));
             return markers;
         }
         finally
@@ -166,7 +165,7 @@ internal static class LiveChemistryVerification
                 null,
                 null,
                 timeout.Token,
-                prefetchAsync: (limit, total, ct) => StreamSentencesAsync(limit, total, ct));
+                directText: (limit, total, ct) => StreamSentencesAsync(limit, total, ct));
             if (pointerMarkers != 4 || pointerResult.Length < 200 || audio.Length <= beforePointerAudio)
             {
                 throw new InvalidOperationException();
@@ -226,7 +225,7 @@ internal static class LiveChemistryVerification
                     null,
                     null,
                     timeout.Token,
-                    prefetchAsync: (limit, total, ct) => StreamSentencesAsync(limit, total, ct));
+                    directText: (limit, total, ct) => StreamSentencesAsync(limit, total, ct));
                 if (pointerMarkers != 4 || playbackResult.Length < 200)
                 {
                     throw new InvalidOperationException();

@@ -44,7 +44,7 @@ internal static class LiveScribeVerification
             stage = "public Danish test audio";
             startup.Voices = await api.VoicesAsync(credential, timeout.Token);
             string voice = startup.Voices.FirstOrDefault(v => v.Default)?.Id ?? startup.Voices.First().Id;
-            reader = new(api, new(), new(), () => new MemoryPlayback(audio), usage);
+            reader = new(api, new OpenAiRealtimeTextClient(), new ElevenLabsStreamingClient(), () => new MemoryPlayback(audio), usage);
             await reader.ReadAsync(ident.InstallId, credential, startup, voice, "normal", null,
                 "I dag læser vi en dansk tekst sammen i klassen. Vi taler om bogen og skriver en kort historie. " +
                 "Bagefter går vi ud i haven og ser på træerne, blomsterne og fuglene.", timeout.Token);

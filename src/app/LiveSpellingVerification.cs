@@ -24,7 +24,7 @@ internal static class LiveSpellingVerification
             access.Voices = await api.VoicesAsync(credential, timeout.Token);
             var voice = access.Voices.First(v => v.Default).Id;
             usage = new(api, Path.Combine(AppPaths.DataDirectory, "spelling-verification", "usage-outbox.sqlite3"), startWorker: false);
-            manager = new(api, new(), new(), () => throw new InvalidOperationException("Spelling must not start playback"), usage);
+            manager = new(api, new OpenAiRealtimeTextClient(), new ElevenLabsStreamingClient(), () => throw new InvalidOperationException("Spelling must not start playback"), usage);
             (string label, string input, string expected)[] cases =
             [
                 ("reported sentence", "Jag skal skriv en stil om dinosavr.", "Jeg skal skrive en stil om dinosaurer."),

@@ -1,0 +1,175 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using NAudio.Wave;
+using Xunit;
+
+namespace ScreenReaderTool.Tests;
+
+public sealed class SpeechOutputTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "norriria-tests-" + Guid.NewGuid());
+    private readonly string _install = Guid.NewGuid().ToString();
+    private readonly BootstrapResponse _demo = new() { Mode = "demo", Controls = new() };
+    private readonly List<string> _sent = [];
+    private readonly CapturePlayback _playback = new();
+    private FakeBackend _backend = null!;
+    private UsageReporter _usage = null!;
+
+    public void Dispose() { _usage?.Dispose(); try { Directory.Delete(_folder, true); } catch (IOException) { } }
+
+    // Joined as MainWindow.EnsureBackend joins it, on faked backend and provider sockets.
+    private ReadSessionManager Reader(string model = "eleven_v4_turbo")
+    {
+        _backend = new FakeBackend(model);
+        var api = new NorriRiaApiClient("https://backend.test/", _backend);
+        _usage = new UsageReporter(api, Path.Combine(_folder, "usage.sqlite3"), startWorker: false);
+        return new ReadSessionManager(api, new OpenAiRealtimeTextClient(FakeProviders.OpenAi),
+            new ElevenLabsStreamingClient(null, FakeProviders.ElevenLabs(_sent)), () => _playback, _usage);
+    }
+
+    private string Heard() => Encoding.UTF8.GetString(_playback.Audio.ToArray()).Replace("\0", "");
+
+    private async Task<UsageBatchReport> Reported()
+    {
+        await _usage.FlushAsync(CancellationToken.None, force: true);
+        return Assert.Single(_backend.Reports);
+    }
+
+    [Theory]
+    [InlineData("eleven_v4_turbo", "slow", "[slowly] ", 1)]
+    [InlineData("eleven_flash_v2_5", "normal", "", 2)]
+    public async Task ReadingATextSpeaksItInOrderAndRecordsItsUsage(string model, string pace, string tag, int sessions)
+    {
+        const string text = "Vandet stiger til vejrs som damp. Dråberne falder ned som regn og løber tilbage til havet.";
+        using var reader = Reader(model);
+        Assert.Equal(text, await reader.ReadAsync(_install, null, _demo, null, pace, null, text, CancellationToken.None));
+        Assert.All(_sent, part => Assert.StartsWith(tag, part));
+        Assert.Equal(string.Concat(_sent), Heard());
+        Assert.Equal(text, string.Concat(_sent.Select(part => part[tag.Length..])));
+        Assert.Equal(Heard().Length, (await Reported()).TtsCharacters);
+        Assert.Equal(text, await reader.ReadAsync(_install, null, _demo, null, pace, null, reader.LastSpokenText, CancellationToken.None));
+        Assert.Equal(sessions, _backend.Sessions); // the dialogue connection stays open between readings
+    }
+
+    [Fact]
+    public async Task ReadingAnImageSpeaksWhatTheImageSays()
+    {
+        const string shown = "Opgave 1. Læs teksten og svar på spørgsmålene.";
+        using var reader = Reader();
+        Assert.Equal(shown, await reader.ReadAsync(_install, null, _demo, null, "normal", Encoding.UTF8.GetBytes(shown), null, CancellationToken.None));
+        Assert.Equal(shown, Heard());
+        var report = await Reported();
+        Assert.Equal((shown.Length, shown.Split(' ').Length), (report.TtsCharacters, report.OpenaiTokens));
+    }
+
+    [Fact]
+    public async Task FixingSpellingReturnsTheCorrectedTextWithoutSpeaking()
+    {
+        using var reader = Reader();
+        Assert.Equal("jeg kommer i december", await reader.FixAsync(_install, null, _demo, "", "normal", "jag kommer i desamber", CancellationToken.None));
+        Assert.Equal(0, _playback.Audio.Length);
+    }
+
+    [Theory]
+    [InlineData("Her sker en fejl hos stemmetjenesten.")]
+    [InlineData("Her bliver stemmetjenesten tavs.")]
+    public async Task AProviderErrorOrTimeOutEndsTheReadingAndKeepsItsUsage(string text)
+    {
+        using var reader = Reader();
+        var error = await Assert.ThrowsAsync<NorriRiaApiException>(() =>
+            reader.ReadAsync(_install, null, _demo, null, "normal", null, text, CancellationToken.None));
+        Assert.Equal("PROVIDER_UNAVAILABLE", error.Code);
+        Assert.False(reader.HasOpenSession);
+        Assert.Equal(text.Length, (await Reported()).TtsCharacters);
+    }
+
+    [Fact]
+    public void PcmProviderPlaysVersionedAudioByteExactAndSilenceOtherwise()
+    {
+        var pcm = new DirectPcmProvider(new WaveFormat(24_000, 16, 1));
+        byte[] audio = [1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12], read = new byte[8];
+        bool Silent() => read.All(b => b == 0);
+        Assert.True(pcm.Read(read, 0, 8) == 8 && Silent());
+        pcm.Begin(1);
+        int markers = 0;
+        pcm.MarkNextAudio(1, () => markers++);
+        pcm.AddSamples(1, audio, 0, 3);
+        pcm.AddSamples(1, audio, 3, 4);
+        pcm.AddSamples(1, audio, 7, 3);
+        pcm.CompleteChunk(1);
+        Assert.Equal((0, 4L), (pcm.TakePlayedMarkers(1, 7).Count(), pcm.PendingPlaybackBytes(1, 14)));
+        pcm.Read(read, 0, 8);
+        Assert.Equal(audio[..8], read);
+        Assert.False(pcm.IsDrained(1, 16) || pcm.HasPlayed(1, 8));
+        pcm.Read(read, 0, 8);
+        Assert.Equal([9, 10, 0, 0, 0, 0, 0, 0], read);
+        Assert.True(pcm.IsDrained(1, 18) && pcm.HasPlayed(1, 9));
+        Assert.Single(pcm.TakePlayedMarkers(1, 8))!.Invoke();
+        Assert.Equal(1, markers);
+
+        pcm.Begin(2);
+        pcm.AddSamples(2, audio, 0, 8);
+        pcm.Clear();
+        pcm.AddSamples(2, audio, 0, 8); // a late packet of the stopped reading
+        pcm.Begin(3);
+        pcm.AddSamples(3, audio, 0, 1);
+        pcm.Begin(4);
+        pcm.AddSamples(3, audio, 0, 8);
+        pcm.AddSamples(4, audio, 4, 8);
+        pcm.End(3);
+        pcm.Read(read, 0, 8);
+        Assert.Equal(audio[4..], read);
+        pcm.AddSamples(4, audio, 0, 1);
+        Assert.Throws<InvalidOperationException>(() => pcm.CompleteChunk(4)); // half a sample left
+        pcm.AddSamples(4, audio, 0, 8);
+        pcm.End(4);
+        pcm.Read(read, 0, 8);
+        Assert.True(Silent());
+    }
+
+    [Fact]
+    public async Task VoicesAreTheCollectionsOwnPagedDeduplicatedAndSorted()
+    {
+        var pages = new VoicePages();
+        var voices = await new ElevenLabsService(new HttpClient(pages)).GetVoicesAsync("nøgle");
+        Assert.Equal(["b:Anna", "a:Bo"], voices.Select(v => v.Id + ":" + v.Name));
+        Assert.Contains("next_page_token=side%202", pages.Urls[1]);
+        foreach (string answer in (string[])["{\"voices\":[],\"has_more\":false}", "{\"voices\":[],\"has_more\":true}"])
+            await Assert.ThrowsAsync<InvalidOperationException>(() => new ElevenLabsService(new HttpClient(new VoicePages(answer))).GetVoicesAsync("nøgle"));
+        var allowed = await new ElevenLabsService(new HttpClient(new VoicePages(
+            "{\"demo\":false,\"allowed_voices\":[{\"id\":\"c\",\"name\":\"Clara\",\"assignable_voice_ids\":[\"V4QMUJypK26EouaekJSj\"]}]}"))).GetVoicesAsync("nøgle");
+        Assert.Equal("c", Assert.Single(allowed).Id);
+    }
+
+    [Theory]
+    [InlineData("slow", "[slowly] ")]
+    [InlineData("normal", "")]
+    [InlineData("fast", "[rushed] ")]
+    public void SpeechRequestsCarryThePaceTagWithinSixHundredCharacters(string pace, string tag)
+    {
+        string text = new('a', ElevenLabsService.SpeechTextLimit("eleven_v4_turbo", pace));
+        using var json = JsonDocument.Parse(ElevenLabsService.CreateSpeechJson(text, null, pace, "Før."));
+        Assert.Equal(tag + text, json.RootElement.GetProperty("text").GetString());
+        Assert.Equal(600, tag.Length + text.Length);
+        Assert.Equal(("eleven_v4_turbo", "Før."), (json.RootElement.GetProperty("model_id").GetString(), json.RootElement.GetProperty("previous_text").GetString()));
+    }
+
+    // The voice list pages of ElevenLabs, chosen by the request's next_page_token.
+    private sealed class VoicePages(string? only = null) : HttpMessageHandler
+    {
+        public readonly List<string> Urls = [];
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        {
+            string url = request.RequestUri!.AbsoluteUri;
+            Urls.Add(url);
+            if (!request.Headers.Contains("xi-api-key") || !url.Contains("collection_id=V4QMUJypK26EouaekJSj"))
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized));
+            static string Voice(string id, string name, string group) => $"{{\"voice_id\":\"{id}\",\"name\":\"{name}\",\"collection_ids\":[\"{group}\"]}}";
+            string body = only ?? (url.Contains("next_page_token=side%202")
+                ? "{\"voices\":[" + Voice("b", "Anna", "V4QMUJypK26EouaekJSj") + "," + Voice("a", "Bo", "V4QMUJypK26EouaekJSj") + "],\"has_more\":false}"
+                : "{\"voices\":[" + Voice("a", "Bo", "V4QMUJypK26EouaekJSj") + "," + Voice("x", "Anden", "andet") + "],\"has_more\":true,\"next_page_token\":\"side 2\"}");
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) });
+        }
+    }
+}
