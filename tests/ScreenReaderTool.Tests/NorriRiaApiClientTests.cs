@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Xunit;
 
 namespace ScreenReaderTool.Tests;
@@ -41,7 +40,7 @@ public sealed class NorriRiaApiClientTests
         Assert.Equal(["text"], session.Openai!.OutputModalities!);
         Assert.NotNull(session.Streaming);
 
-        _backend.Answer = (_, request, _) => { var broken = FakeBackend.ReadSession(request); broken.Remove("usage_reporting"); return FakeBackend.Json(200, broken); };
+        _backend.Answer = (_, request, _) => { var broken = FakeBackend.ReadSession(request); broken.UsageReporting = null; return FakeBackend.Json(200, broken); };
         Assert.Equal("CLIENT_UPDATE_REQUIRED", (await Assert.ThrowsAsync<NorriRiaApiException>(() =>
             _client.ReadSessionAsync(new ReadRequest { InstallId = _installId, InputKind = "text" }, "token", Guid.NewGuid(), default))).Code);
         Assert.Equal("INVALID_REQUEST", (await Assert.ThrowsAsync<NorriRiaApiException>(() =>
@@ -52,14 +51,14 @@ public sealed class NorriRiaApiClientTests
     public async Task ScribeSessionIsNormalisedOrRefusedWhenItBreaksTheContract()
     {
         string unit = "scribe_seconds";
-        _backend.Answer = (_, _, _) => FakeBackend.Json(200, new JsonObject
+        _backend.Answer = (_, _, _) => FakeBackend.Json(200, new
         {
-            ["scribe_session_id"] = Guid.NewGuid().ToString(), ["mode"] = "direct",
-            ["usage_reporting"] = new JsonObject { ["batch"] = true, ["recommended_interval_seconds"] = 60, ["max_batch_size"] = 100, ["unit"] = unit },
-            ["elevenlabs"] = new JsonObject
+            scribe_session_id = Guid.NewGuid().ToString(), mode = "direct",
+            usage_reporting = new { batch = true, recommended_interval_seconds = 60, max_batch_size = 100, unit },
+            elevenlabs = new
             {
-                ["token"] = "scribe-token", ["token_type"] = "realtime_scribe", ["model"] = "scribe_v2_realtime", ["language"] = "da",
-                ["audio_format"] = "pcm_16000", ["commit_strategy"] = "vad", ["token_ttl_seconds"] = 120,
+                token = "scribe-token", token_type = "realtime_scribe", model = "scribe_v2_realtime", language = "da",
+                audio_format = "pcm_16000", commit_strategy = "vad", token_ttl_seconds = 120,
             },
         });
         var session = await _client.ScribeSessionAsync(new DeviceRequest { InstallId = _installId }, "token", Guid.NewGuid(), default);
