@@ -137,6 +137,71 @@ internal sealed partial class MainWindow : Window
         VerifyActivationUi();
     }
 
+    private static void Expect(List<string> report, bool condition, string description)
+    {
+        report.Add((condition ? "PASS: " : "FAIL: ") + description);
+        if (!condition) Environment.ExitCode = 1;
+    }
+
+    // Offline activation checks: the activation window and the first reading against faked backends.
+    private async void VerifyActivationUi()
+    {
+        var report = new List<string>();
+        var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "norriria-activation-ui-" + Guid.NewGuid());
+        var playback = new BackendUiPlaybackFixture();
+        void Use(HttpMessageHandler handler)
+        {
+            _usage?.Dispose();
+            _backend = new NorriRiaApiClient("https://backend.invalid/", handler);
+            _usage = new UsageReporter(_backend, System.IO.Path.Combine(folder, Guid.NewGuid() + ".sqlite3"), startWorker: false);
+            _reader = new ReadSessionManager(_backend, new OpenAiRealtimeTextClient(), new ElevenLabsStreamingClient(), () => playback, _usage);
+        }
+        try
+        {
+            new System.Windows.Interop.WindowInteropHelper(this).EnsureHandle();
+            ShowToolbar();
+            _identity = new NorriRiaIdentity(folder, folder);
+            var publicBackend = new PublicBackendFixture();
+            Use(publicBackend);
+            ShowActivationWindow();
+            _activationEmail!.Text = "elev";
+            await SubmitActivationAsync();
+            Expect(report, _activationMessage!.Text == ActivationText.Get("Invalid") && publicBackend.Paths.Count == 0, "En ugyldig skolemail afvises i vinduet uden netværkskald");
+            _activationEmail.Text = "elev@skolen.dk";
+            await SubmitActivationAsync();
+            Expect(report, publicBackend.Paths.SequenceEqual(["/api/public/v1/activate"]) && _deviceToken is null && _bootstrap is null &&
+                _activationMessage.Text == new NorriRiaApiException("BACKEND_NOT_READY").UserMessage,
+                "Skolemailen sendes kun til den offentlige aktivering, og en tjeneste uden aktivering giver ingen adgang");
+            _activationWindow?.Close();
+
+            _bootstrap = new BootstrapResponse { Mode = "demo", Controls = new() };
+            await ReadBackendAsync(null!, "Prøvetekst til oplæsning.", ++_readingGeneration, default);
+            Expect(report, publicBackend.Paths[^1] == "/api/public/v1/read-session" && playback.FirstPlaybackMs is null &&
+                _voiceFailure == new NorriRiaApiException("PROVIDER_UNAVAILABLE").UserMessage && _connectionRetryAt is not null && _accessNoticeWindow is null,
+                "En afvist læsesession afspiller intet, viser årsagen og prøver selv igen uden at blokere");
+            StopConnectionRetry();
+
+            Use(new MissingBackendFixture());
+            (_bootstrap, _voiceFailure, _activationUsername, _deviceToken) = (null, null, "elev@skolen.dk", "fixture-device");
+            await LoadBackendVoicesAsync(true);
+            Expect(report, _bootstrap is null && _voiceFailure == new NorriRiaApiException("BACKEND_NOT_READY").UserMessage && _connectionRetryAt is not null,
+                "En backend uden de offentlige ruter giver ingen stemmer eller adgang og forsøges igen senere");
+        }
+        catch (Exception exception)
+        {
+            Environment.ExitCode = 1;
+            report.Add("FAIL: " + exception.GetType().Name + ": " + exception.Message);
+        }
+        finally
+        {
+            StopConnectionRetry();
+            _deviceToken = null;
+            File.WriteAllLines(System.IO.Path.Combine(AppContext.BaseDirectory, "verification-activation-ui.txt"), report);
+            Close();
+            try { Directory.Delete(folder, true); } catch (IOException) { }
+        }
+    }
+
     internal static MainWindow CreateFloatingUiVerificationHost()
     {
         var voices = new SettingsVoiceFixture();

@@ -525,7 +525,7 @@ internal sealed partial class MainWindow : Window
         }, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
     }
 
-    private static void SaveElementPreview(FrameworkElement element, string path, int width, int height)
+    private static void SaveElementPreview(UIElement element, string path, int width, int height)
     {
         element.Measure(new Size(width, height));
         element.Arrange(new Rect(0, 0, width, height));

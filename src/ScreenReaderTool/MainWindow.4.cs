@@ -19,7 +19,7 @@ internal sealed partial class MainWindow : Window
         public string corrected = "";
     }
 
-    private async Task FixSpellingAsync()
+    private async Task FixSelectionAsync()
     {
         if (_fixBusy || _disposing || _installingUpdate || _activationBusy)
             return;
@@ -33,6 +33,21 @@ internal sealed partial class MainWindow : Window
         {
             StopExperience();
             var fd = new FixRun();
+            // The selection must still be the one that was corrected before anything is written over it.
+            void ApplyFix()
+            {
+                if (fd.word != null)
+                {
+                    fd.word.Validate();
+                    return;
+                }
+                TextPatternRange[] current = fd.pattern!.GetSelection();
+                if (NativeMethods.GetForegroundWindow() != fd.window || current.Length != 1 ||
+                    current[0].CompareEndpoints(TextPatternRangeEndpoint.Start, fd.selected!, TextPatternRangeEndpoint.Start) != 0 ||
+                    current[0].CompareEndpoints(TextPatternRangeEndpoint.End, fd.selected!, TextPatternRangeEndpoint.End) != 0 ||
+                    fd.selected!.GetText(3001) != fd.text)
+                    throw new InvalidOperationException("Markeringen blev ændret. Markér teksten igen, og prøv Ret stavning.");
+            }
             fd.generation = _readingGeneration;
             fd.window = NativeMethods.GetForegroundWindow();
             failedStage = "markering/word";
@@ -220,7 +235,7 @@ internal sealed partial class MainWindow : Window
         }
     }
 
-    private async void Tick(object? sender, EventArgs? e)
+    private async void PointerTick(object? sender, EventArgs? e)
     {
         if (_disposing || _installingUpdate)
             return;

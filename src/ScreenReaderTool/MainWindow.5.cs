@@ -21,4 +21,16 @@ internal sealed partial class MainWindow : Window
     {
         public List<string> report;
     }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct ReadingQualityVerificationRun
+    {
+        public List<string> report;
+    }
+
+    [StructLayout(LayoutKind.Auto)]
+    private struct DirectSpellcheckVerificationRun
+    {
+        public List<string> report;
+    }
 }

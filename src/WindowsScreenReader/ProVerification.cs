@@ -71,7 +71,7 @@ internal static class ProVerification
             var handler = new FixtureHandler(success);
             using var client = new HttpClient(handler);
             var service = new OpenRouterImageService(client);
-            var result = await service.ReadAsync(png, "fake-test-key", "google/gemini-2.5-pro");
+            var result = await service.ReadAsync(png, "fake-test-key", "google/gemini-2.5-pro", CancellationToken.None);
             Check(handler.Calls == 1 && result.SpokenText == fixture, "Falsk transport læser ren oplæsningstekst uden eksternt API");
             Check(result.ForSpeech == fixture, "Kun AI-oplæsningsteksten sendes videre, uden ekstra indledning eller overskrifter");
             var rejected = false;
@@ -93,7 +93,7 @@ internal static class ProVerification
             handler.WaitForCancellation = false; handler.Status = HttpStatusCode.Forbidden;
             rejected = false;
             var before = handler.Calls;
-            try { await service.ReadAsync(png, "fake-test-key", "google/gemini-2.5-pro"); } catch (InvalidOperationException) { rejected = true; }
+            try { await service.ReadAsync(png, "fake-test-key", "google/gemini-2.5-pro", CancellationToken.None); } catch (InvalidOperationException) { rejected = true; }
             Check(rejected && handler.Calls == before + 1, "API-afvisning stopper uden automatisk retry/fallback");
             var fallbackHandler = new FixtureHandler(success) { Status = HttpStatusCode.PaymentRequired, SucceedAfterFirst = true };
             using (var fallbackClient = new HttpClient(fallbackHandler))

@@ -159,6 +159,9 @@ internal sealed partial class MainWindow
         return button;
     }
 
+    private static Style CreateRoundedButtonStyle(Brush background, Brush foreground, Brush hover, Brush border) =>
+        CreateRoundedButtonStyle(background, foreground, hover, border, new Thickness(1), 8);
+
     private static Style CreateRoundedButtonStyle(Brush background, Brush foreground, Brush hover, Brush border, Thickness borderThickness, double radius)
     {
         var style = new Style(typeof(Button));

@@ -240,7 +240,7 @@ internal sealed partial class MainWindow : Window
                 {
                     _reader?.ResetAccess();
                     // An explicit retry forces a fresh revalidation of the voices.
-                    await LoadBackendVoicesAsync(forceRevalidate: true);
+                    await LoadBackendVoicesAsync(true);
                 }
             };
             actions.Children.Add(retry);
