@@ -93,6 +93,20 @@ public sealed class SpeechOutputTests : IDisposable
     }
 
     [Fact]
+    public async Task StopEndsTheReadingAtOnceAndKeepsItsUsage()
+    {
+        const string text = "Her bliver stemmetjenesten tavs.";
+        using var reader = Reader();
+        var reading = reader.ReadAsync(_install, null, _demo, null, "normal", null, text, CancellationToken.None);
+        for (int wait = 0; _sent.Count == 0 && wait < 200; wait++) await Task.Delay(10);
+        var stopped = System.Diagnostics.Stopwatch.StartNew();
+        reader.Stop();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => reading);
+        Assert.True(stopped.ElapsedMilliseconds < 2000 && !reader.HasOpenSession);
+        Assert.Equal(text.Length, (await Reported()).TtsCharacters);
+    }
+
+    [Fact]
     public void PcmProviderPlaysVersionedAudioByteExactAndSilenceOtherwise()
     {
         var pcm = new DirectPcmProvider(new WaveFormat(24_000, 16, 1));
