@@ -1,6 +1,7 @@
 using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Threading.Channels;
 
 namespace ScreenReaderTool;
 
@@ -102,6 +103,18 @@ internal static class JsonSocket
             stream.Write(bytes, 0, result.Count);
         } while (!result.EndOfMessage);
         return JsonDocument.Parse(stream.ToArray());
+    }
+
+    /// <summary>Hands each message of the socket to the events until the lifetime ends; a failure ends both.</summary>
+    public static async Task Pump(WebSocket socket, Channel<JsonElement> events, CancellationTokenSource lifetime)
+    {
+        try
+        {
+            while (true) using (var document = await Receive(socket, -1, lifetime.Token))
+                    await events.Writer.WriteAsync(document.RootElement.Clone(), lifetime.Token);
+        }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+        catch (Exception ex) { events.Writer.TryComplete(ex); lifetime.Cancel(); socket.Abort(); }
     }
 
     public static NorriRiaApiException ProviderError(JsonElement root)

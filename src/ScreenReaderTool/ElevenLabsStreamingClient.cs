@@ -25,16 +25,6 @@ internal sealed class ElevenLabsStreamingClient(Action<string>? trace = null,
         _lifetime?.Cancel(); _events?.Writer.TryComplete();
         var old = Interlocked.Exchange(ref _socket, null); old?.Abort(); old?.Dispose();
     }
-    async Task Pump(WebSocket socket, Channel<JsonElement> events, CancellationTokenSource lifetime)
-    {
-        try
-        {
-            while (true) using (var document = await JsonSocket.Receive(socket, -1, lifetime.Token))
-                    await events.Writer.WriteAsync(document.RootElement.Clone(), lifetime.Token);
-        }
-        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
-        catch (Exception ex) { events.Writer.TryComplete(ex); lifetime.Cancel(); socket.Abort(); }
-    }
     public async Task ConnectAsync(ElevenLabsSessionConfig config, CancellationToken token)
     {
         Abort();
@@ -46,7 +36,7 @@ internal sealed class ElevenLabsStreamingClient(Action<string>? trace = null,
         try
         {
             _socket = await _connect(new Uri("wss://api.elevenlabs.io/v1/" + path + query), null!, token);
-            _lifetime = new(); _events = Channel.CreateBounded<JsonElement>(256); _ = Pump(_socket, _events, _lifetime);
+            _lifetime = new(); _events = Channel.CreateBounded<JsonElement>(256); _ = JsonSocket.Pump(_socket, _events, _lifetime);
             var first = new Dictionary<string, object?> { ["voice_settings"] = new { speed = config.Speed } };
             if (dialogue) first["voices"] = new[] { config.VoiceId }; else first["text"] = " ";
             if (tokenField is not null) first[tokenField] = config.Token;

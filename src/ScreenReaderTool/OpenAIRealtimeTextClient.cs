@@ -15,16 +15,6 @@ internal sealed class OpenAiRealtimeTextClient(Func<Uri, string, CancellationTok
         _lifetime?.Cancel(); _events?.Writer.TryComplete();
         var old = Interlocked.Exchange(ref _socket, null); old?.Abort(); old?.Dispose();
     }
-    async Task Pump(WebSocket socket, Channel<JsonElement> events, CancellationTokenSource lifetime)
-    {
-        try
-        {
-            while (true) using (var document = await JsonSocket.Receive(socket, -1, lifetime.Token))
-                    await events.Writer.WriteAsync(document.RootElement.Clone(), lifetime.Token);
-        }
-        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
-        catch (Exception ex) { events.Writer.TryComplete(ex); lifetime.Cancel(); socket.Abort(); }
-    }
     async Task<JsonElement> Event(int timeoutMs, CancellationToken token)
     {
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token); timeout.CancelAfter(timeoutMs);
@@ -37,7 +27,7 @@ internal sealed class OpenAiRealtimeTextClient(Func<Uri, string, CancellationTok
         try
         {
             _socket = await _connect(new Uri("wss://api.openai.com/v1/realtime?model=" + Uri.EscapeDataString(config.Model)), config.ClientSecret, timeout.Token);
-            _lifetime = new(); _events = Channel.CreateBounded<JsonElement>(256); _ = Pump(_socket, _events, _lifetime);
+            _lifetime = new(); _events = Channel.CreateBounded<JsonElement>(256); _ = JsonSocket.Pump(_socket, _events, _lifetime);
             bool preview = config.Model.Contains("realtime-preview", StringComparison.Ordinal);
             var payload = new Dictionary<string, object?>
             {
