@@ -18,7 +18,8 @@ internal sealed class App : Application
         }
         var app = new App { ShutdownMode = ShutdownMode.OnMainWindowClose };
         string After(string flag) => args.SkipWhile(arg => arg != flag).Skip(1).FirstOrDefault() ?? "";
-        static Func<Task> Now(Action check) => () => { check(); return Task.CompletedTask; };
+        // Off the dispatcher: RunReadingChecks blocks on OCR that it awaits.
+        static Func<Task> Now(Action check) => () => Task.Run(check);
         Func<Task>? check = null;
         Func<Window>? window = null;
         foreach (var arg in args)
