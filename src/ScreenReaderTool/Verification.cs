@@ -914,22 +914,22 @@ internal static class Verification
                 "V4 Turbo: " + speed + " giver korrekt tempo og højst 600 tegn inklusive tempo-tag", report);
         }
 
-        Check(SplitChunks("").SequenceEqual([
+        Check(SplitChunks("Første sætning. Anden sætning! Sidste spørgsmål?").SequenceEqual([
             "Første sætning.",
             "Anden sætning!",
             "Sidste spørgsmål?"]), "TTS-sætninger sendes som separate naturlige bidder", report);
-        Check(SplitChunks("").SequenceEqual([
+        Check(SplitChunks("Vi bruger f.eks. bøger og bl.a. billeder. Det virker.").SequenceEqual([
             "Vi bruger f.eks. bøger og bl.a. billeder.",
             "Det virker."]), "Danske forkortelser deler ikke sætningen", report);
-        Check(SplitChunks("").Length == 2, "Titler, initialer, klokkeslæt og decimaltal holdes samlet", report);
-        Check(SplitChunks("").SequenceEqual([
+        Check(SplitChunks("Dr. Hansen og H. C. Andersen mødes kl. 14.30 med 2,5 liter vand. Så går de hjem.").Length == 2, "Titler, initialer, klokkeslæt og decimaltal holdes samlet", report);
+        Check(SplitChunks("Hun sagde: \"Læs teksten.\" Så læste vi videre.").SequenceEqual([
             "Hun sagde: \"Læs teksten.\"",
             "Så læste vi videre."]), "Slutcitat følger med sin sætning", report);
-        Check(SplitChunks("").Length == 2, "Tænkepause giver ikke et kunstigt sætningsbrud", report);
-        Check(SplitChunks("").SequenceEqual([
+        Check(SplitChunks("Jeg tænker... måske læser vi videre. Det gør vi.").Length == 2, "Tænkepause giver ikke et kunstigt sætningsbrud", report);
+        Check(SplitChunks("En linje som\nfortsætter her.\n\nNæste afsnit.").SequenceEqual([
             "En linje som fortsætter her.",
             "Næste afsnit."]), "Linjeombrydning bevares som sammenhængende sætning", report);
-        Check(SplitChunks("").Length == 1, "Korte sætninger deles ikke unødigt ved semikolon eller kolon", report);
+        Check(SplitChunks("Husk: læs teksten; skriv svaret.").Length == 1, "Korte sætninger deles ikke unødigt ved semikolon eller kolon", report);
         var longSentence = SplitChunks(
             "Den første del er vigtig; den anden del er også vigtig; til sidst afsluttes sætningen.", 40);
         Check(longSentence.Length == 3 && longSentence[0].EndsWith(';') && longSentence[1].EndsWith(';')
