@@ -198,7 +198,7 @@ internal sealed partial class MainWindow : Window
             _deviceToken = null;
             File.WriteAllLines(System.IO.Path.Combine(AppContext.BaseDirectory, "verification-activation-ui.txt"), report);
             Close();
-            try { Directory.Delete(folder, true); } catch (IOException) { }
+            try { Directory.Delete(folder, true); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
         }
     }
 
