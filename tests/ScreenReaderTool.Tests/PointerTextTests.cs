@@ -29,12 +29,4 @@ public sealed class PointerTextTests
 
     [Fact]
     public void WordSelectionRulesHold() => WordSpellingVerification.CheckRules((ok, message) => Assert.True(ok, message));
-
-    [Fact]
-    public void WrappedDocumentLinesStayInTheirSentence()
-    {
-        const string text = "Opgaver inden for kernestoffet\nandre emner kan inddrages.\r\nPrøven er todelt. Ved første delprøve\r\nformelsamling.\nEfter";
-        Assert.Equal(["Opgaver inden for kernestoffet\nandre emner kan inddrages.", "Prøven er todelt.", "Ved første delprøve\r\nformelsamling.", "Efter"],
-            DigitalSentenceParser.Spans(text).Select(span => text[span.Start..span.End]));
-    }
 }

@@ -56,10 +56,13 @@ public sealed class SpeechTextTests
     }
 
     [Fact]
-    public void DigitalSentencesEndAtPunctuationAndLineBreaksButNotAbbreviations()
+    public void DigitalSentencesEndAtPunctuationAndLineBreaksButNotAbbreviationsOrWrappedLines()
     {
         const string text = "Vi kører kl. 8 fx. i bus.  Kommer du?\r•\nOverskrift\n\nSidste del uden punktum ";
         Assert.Equal(["Vi kører kl. 8 fx. i bus.", "Kommer du?", "•", "Overskrift", "Sidste del uden punktum "],
             DigitalSentenceParser.Spans(text).Select(span => text[span.Start..span.End]));
+        const string wrapped = "Opgaver inden for kernestoffet\nandre emner kan inddrages.\r\nPrøven er todelt. Ved første delprøve\r\nformelsamling.\nEfter";
+        Assert.Equal(["Opgaver inden for kernestoffet\nandre emner kan inddrages.", "Prøven er todelt.", "Ved første delprøve\r\nformelsamling.", "Efter"],
+            DigitalSentenceParser.Spans(wrapped).Select(span => wrapped[span.Start..span.End]));
     }
 }
