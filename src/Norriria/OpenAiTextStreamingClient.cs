@@ -105,7 +105,10 @@ internal static class JsonSocket
         return JsonDocument.Parse(stream.ToArray());
     }
 
-    /// <summary>Hands each message of the socket to the events until the lifetime ends; a failure ends both.</summary>
+    /// <summary>
+    /// Hands each message of the socket to the events until the lifetime ends; a failure ends both. The peer's close
+    /// ends the events after the messages received before it, and leaves the lifetime to their reader.
+    /// </summary>
     public static async Task Pump(WebSocket socket, Channel<JsonElement> events, CancellationTokenSource lifetime)
     {
         try
@@ -114,6 +117,7 @@ internal static class JsonSocket
                     await events.Writer.WriteAsync(document.RootElement.Clone(), lifetime.Token);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+        catch (Exception ex) when (socket.State == WebSocketState.CloseReceived) { events.Writer.TryComplete(ex); }
         catch (Exception ex) { events.Writer.TryComplete(ex); lifetime.Cancel(); socket.Abort(); }
     }
 

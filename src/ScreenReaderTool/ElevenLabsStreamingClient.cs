@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text.Json;
@@ -8,8 +9,10 @@ namespace ScreenReaderTool;
 /// <summary>
 /// Speaks streamed text over the ElevenLabs WebSocket the read session names. Text to Speech
 /// (stream-input) ends a reading with an empty text and its isFinal answer, which also ends
-/// the connection. Text to Dialogue registers the voice in the first message; a reading is a
-/// turn that ends at is_final_audio_for_turn, and the connection stays open for the next one.
+/// the connection; its audio comes with the alignment of the characters it speaks, which
+/// tells where each marked text's audio begins. Text to Dialogue registers the voice in the
+/// first message; a reading is a turn that ends at is_final_audio_for_turn, and the connection
+/// stays open for the next one. A marked text there begins a turn of its own.
 /// The backend's single-use token goes in the query, or in the first message under
 /// <c>tokenField</c>.
 /// </summary>
@@ -31,7 +34,7 @@ internal sealed class ElevenLabsStreamingClient(Action<string>? trace = null,
         bool dialogue = config.Protocol == "text_to_dialogue";
         string path = dialogue ? "text-to-dialogue/stream-input" : "text-to-speech/" + Uri.EscapeDataString(config.VoiceId!) + "/stream-input";
         string query = "?model_id=" + Uri.EscapeDataString(config.ModelId!) + "&output_format=" + Uri.EscapeDataString(config.OutputFormat ?? "pcm_24000")
-            + "&language_code=" + Uri.EscapeDataString(config.Language ?? "da") + (dialogue ? "" : "&inactivity_timeout=180")
+            + "&language_code=" + Uri.EscapeDataString(config.Language ?? "da") + (dialogue ? "" : "&inactivity_timeout=180&sync_alignment=true")
             + (tokenField is null ? "&single_use_token=" + Uri.EscapeDataString(config.Token!) : "");
         try
         {
@@ -53,9 +56,20 @@ internal sealed class ElevenLabsStreamingClient(Action<string>? trace = null,
         WebSocket socket = _socket!; Channel<JsonElement> events = _events!;
         bool dialogue = config.Protocol == "text_to_dialogue";
         using var active = CancellationTokenSource.CreateLinkedTokenSource(cancellation, _lifetime!.Token);
-        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var finals = new SemaphoreSlim(0);
         var failed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        long last = Stopwatch.GetTimestamp(), audioBytes = 0;
+        long last = Stopwatch.GetTimestamp(), audioBytes = 0, sentCharacters = 0, alignedCharacters = 0;
+        // Text to Speech: each marker waits for the audio that speaks the first character of its text.
+        var markers = new ConcurrentQueue<(long At, Action Marker)>();
+        bool textSent = false, ending = false;
+        async Task EndTurn(bool readingEnds = false)
+        {
+            Volatile.Write(ref ending, readingEnds);
+            await JsonSocket.Send(socket, dialogue ? (object)new { flush = true } : new { text = "" }, active.Token);
+            Volatile.Write(ref last, Stopwatch.GetTimestamp());
+            await JsonSocket.WaitForAudioCompletion(finals.WaitAsync(active.Token), failed.Task, () => Volatile.Read(ref last),
+                streaming.ProviderTimeoutMs, active.Token);
+        }
         async Task Receive()
         {
             try
@@ -69,10 +83,19 @@ internal sealed class ElevenLabsStreamingClient(Action<string>? trace = null,
                     {
                         byte[] pcm = Convert.FromBase64String(data);
                         audioBytes += pcm.Length;
+                        if (root.TryGetProperty("alignment", out var alignment) && alignment.ValueKind == JsonValueKind.Object
+                            && alignment.TryGetProperty("chars", out var chars) && chars.ValueKind == JsonValueKind.Array)
+                            alignedCharacters += Spoken(string.Concat(chars.EnumerateArray().Select(c => c.GetString())));
+                        while (markers.TryPeek(out var marker) && marker.At < alignedCharacters && markers.TryDequeue(out _))
+                            marker.Marker();
                         await receiveAudio(pcm, active.Token);
                         Volatile.Write(ref last, Stopwatch.GetTimestamp());
                     }
-                    if (Finals.Any(name => root.TryGetProperty(name, out var flag) && flag.ValueKind == JsonValueKind.True)) { done.TrySetResult(); return; }
+                    if (Finals.Any(name => root.TryGetProperty(name, out var flag) && flag.ValueKind == JsonValueKind.True))
+                    {
+                        finals.Release();
+                        if (!dialogue || Volatile.Read(ref ending)) return;
+                    }
                 }
             }
             catch (ChannelClosedException ex) { failed.TrySetException(ex.InnerException ?? new NorriRiaApiException("PROVIDER_UNAVAILABLE")); active.Cancel(); }
@@ -84,17 +107,21 @@ internal sealed class ElevenLabsStreamingClient(Action<string>? trace = null,
             await foreach (BufferedText item in text.WithCancellation(active.Token))
             {
                 string spoken = config.PacingTag + item.Text;
+                if (item.BeforeAudio is { } before)
+                {
+                    // Dialogue audio says nothing of its text: the marked text waits until the audio before it has ended.
+                    if (dialogue && textSent) await EndTurn();
+                    if (dialogue) before(); else markers.Enqueue((sentCharacters, before));
+                }
                 beforeTextSend?.Invoke(spoken.Length);
                 config.TransmittedTtsCharacters += spoken.Length;
-                item.BeforeAudio?.Invoke();
                 await JsonSocket.Send(socket, dialogue ? (object)new { inputs = new[] { new { text = spoken, voice_id = config.VoiceId } } }
                     : new { text = spoken, flush = item.CompleteSentence || item.FlushBoundary }, active.Token);
                 Volatile.Write(ref last, Stopwatch.GetTimestamp());
+                sentCharacters += Spoken(spoken);
+                textSent = true;
             }
-            await JsonSocket.Send(socket, dialogue ? (object)new { flush = true } : new { text = "" }, active.Token);
-            Volatile.Write(ref last, Stopwatch.GetTimestamp());
-            await JsonSocket.WaitForAudioCompletion(done.Task, failed.Task, () => Volatile.Read(ref last),
-                streaming.ProviderTimeoutMs, active.Token);
+            await EndTurn(readingEnds: true);
             trace?.Invoke("ElevenLabs reading complete; PCM bytes=" + audioBytes);
             if (!dialogue) Abort();
         }
@@ -106,6 +133,9 @@ internal sealed class ElevenLabsStreamingClient(Action<string>? trace = null,
             throw;
         }
     }
+
+    /// <summary>The characters that alignment counts the same on both sides: whitespace is left out.</summary>
+    static long Spoken(string text) => text.Count(c => !char.IsWhiteSpace(c));
 }
 
 /// <summary>

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using NAudio.Wave;
@@ -12,11 +13,11 @@ public sealed class SpeechOutputTests : IDisposable
     private readonly string _install = Guid.NewGuid().ToString();
     private readonly BootstrapResponse _demo = new() { Mode = "demo", Controls = new() };
     private readonly List<string> _sent = [];
-    private readonly CapturePlayback _playback = new();
+    private readonly SoundCard _card = new();
     private FakeBackend _backend = null!;
     private UsageReporter _usage = null!;
 
-    public void Dispose() { _usage?.Dispose(); try { Directory.Delete(_folder, true); } catch (IOException) { } }
+    public void Dispose() { _card.Dispose(); _usage?.Dispose(); try { Directory.Delete(_folder, true); } catch (IOException) { } }
 
     // Joined as MainWindow.EnsureBackend joins it, on faked backend and provider sockets.
     private ReadSessionManager Reader(string model = "eleven_v4_turbo")
@@ -33,10 +34,8 @@ public sealed class SpeechOutputTests : IDisposable
         var api = new NorriRiaApiClient("https://backend.test/", _backend);
         _usage = new UsageReporter(api, Path.Combine(_folder, "usage.sqlite3"), startWorker: false);
         return new ReadSessionManager(api, new OpenAiRealtimeTextClient(FakeProviders.OpenAi),
-            new ElevenLabsStreamingClient(null, FakeProviders.ElevenLabs(_sent)), () => _playback, _usage);
+            new ElevenLabsStreamingClient(null, FakeProviders.ElevenLabs(_sent)), _card.Begin, _usage);
     }
-
-    private string Heard() => Encoding.UTF8.GetString(_playback.Audio.ToArray()).Replace("\0", "");
 
     private async Task<UsageBatchReport> Reported()
     {
@@ -53,9 +52,9 @@ public sealed class SpeechOutputTests : IDisposable
         using var reader = Reader(model);
         Assert.Equal(text, await reader.ReadAsync(_install, null, _demo, null, pace, null, text, CancellationToken.None));
         Assert.All(_sent, part => Assert.StartsWith(tag, part));
-        Assert.Equal(string.Concat(_sent), Heard());
+        Assert.Equal(string.Concat(_sent), _card.Heard());
         Assert.Equal(text, string.Concat(_sent.Select(part => part[tag.Length..])));
-        Assert.Equal(Heard().Length, (await Reported()).TtsCharacters);
+        Assert.Equal(_card.Heard().Length, (await Reported()).TtsCharacters);
         Assert.Equal(text, await reader.ReadAsync(_install, null, _demo, null, pace, null, reader.LastSpokenText, CancellationToken.None));
         Assert.Equal(sessions, _backend.Count("/api/public/v1/read-session")); // the dialogue connection stays open between readings
     }
@@ -66,9 +65,35 @@ public sealed class SpeechOutputTests : IDisposable
         const string shown = "Opgave 1. Læs teksten og svar på spørgsmålene.";
         using var reader = Reader();
         Assert.Equal(shown, await reader.ReadAsync(_install, null, _demo, null, "normal", Encoding.UTF8.GetBytes(shown), null, CancellationToken.None));
-        Assert.Equal(shown, Heard());
+        Assert.Equal(shown, _card.Heard());
         var report = await Reported();
         Assert.Equal((shown.Length, shown.Split(' ').Length), (report.TtsCharacters, report.OpenaiTokens));
+    }
+
+    [Theory]
+    [InlineData("eleven_v4_turbo")]
+    [InlineData("eleven_flash_v2_5")]
+    public async Task EachSentenceOfAPointerReadingIsMarkedWhenItsOwnAudioStartsPlaying(string model)
+    {
+        string[] sentences = ["Første sætning står her. ", "Anden sætning følger efter. ", "Tredje sætning slutter. "];
+        var heardAtMarker = new string?[sentences.Length];
+        async IAsyncEnumerable<BufferedText> Pointer(int maxChunkChars, int maxSpokenChars, [EnumeratorCancellation] CancellationToken token)
+        {
+            for (int i = 0; i < sentences.Length; i++)
+            {
+                int index = i;
+                yield return new BufferedText { Text = sentences[i], CompleteSentence = true, FlushBoundary = true, BeforeAudio = () => heardAtMarker[index] = _card.Heard() };
+                await Task.Yield();
+            }
+        }
+        using var reader = Reader(model);
+        Assert.Equal(string.Concat(sentences), await reader.ReadAsync(_install, null, _demo, null, "normal", null, null, CancellationToken.None, directText: Pointer));
+        for (int i = 0; i < sentences.Length; i++)
+        {
+            string before = string.Concat(sentences[..i]);
+            Assert.StartsWith(before, heardAtMarker[i]);
+            Assert.True(heardAtMarker[i]!.Length < before.Length + sentences[i].Length, heardAtMarker[i]);
+        }
     }
 
     [Fact]
@@ -76,18 +101,20 @@ public sealed class SpeechOutputTests : IDisposable
     {
         using var reader = Reader();
         Assert.Equal("jeg kommer i december", await reader.FixAsync(_install, null, _demo, "", "normal", "jag kommer i desamber", CancellationToken.None));
-        Assert.Equal(0, _playback.Audio.Length);
+        Assert.Equal("", _card.Heard());
     }
 
     [Theory]
-    [InlineData("Her sker en fejl hos stemmetjenesten.")]
-    [InlineData("Her bliver stemmetjenesten tavs.")]
-    public async Task AProviderErrorOrTimeOutEndsTheReadingAndKeepsItsUsage(string text)
+    [InlineData("Her sker en fejl hos stemmetjenesten.", false)]
+    [InlineData("Her lukker stemmetjenesten forbindelsen.", false)]
+    [InlineData("Her bliver stemmetjenesten tavs.", true)]
+    public async Task AProviderErrorCloseOrTimeOutEndsTheReadingAndKeepsItsUsage(string text, bool timesOut)
     {
         using var reader = Reader();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
         var error = await Assert.ThrowsAsync<NorriRiaApiException>(() =>
             reader.ReadAsync(_install, null, _demo, null, "normal", null, text, CancellationToken.None));
-        Assert.Equal("PROVIDER_UNAVAILABLE", error.Code);
+        Assert.Equal(("PROVIDER_UNAVAILABLE", timesOut), (error.Code, clock.ElapsedMilliseconds >= 2500)); // an error ends well before the 5 s time-out
         Assert.False(reader.HasOpenSession);
         Assert.Equal(text.Length, (await Reported()).TtsCharacters);
     }
