@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Automation.Text;
@@ -35,39 +36,45 @@ internal sealed class DirectPointerReader : IPointerReader
     /// </summary>
     internal static ReadingTarget? ReadAccessible(AutomationElement element, Point point, bool allowOwnProcess)
     {
-        var current = element.Current;
-        if (!allowOwnProcess && current.ProcessId == Environment.ProcessId || current.IsPassword) return null;
-        var id = string.Join(".", element.GetRuntimeId());
-        for (var (control, depth) = (element, 0); control is not null && depth < 16; control = TreeWalker.RawViewWalker.GetParent(control), depth++)
+        try
         {
-            var type = control.Current.ControlType;
-            if (type == ControlType.Document || type == ControlType.Edit || type == ControlType.Window) break;
-            if (!PointerReader.IsActionable(type)) continue;
-            var label = PointerReader.FirstControlLine(control.Current.Name) ?? PointerReader.FirstControlLine(current.Name);
-            return label is null ? null : new ReadingTarget(string.Join(".", control.GetRuntimeId()), label,
-                control.Current.BoundingRectangle, false, "Menu / knap", ReadingKind.MenuItem);
+            var current = element.Current;
+            if (!allowOwnProcess && current.ProcessId == Environment.ProcessId || current.IsPassword) return null;
+            var id = string.Join(".", element.GetRuntimeId());
+            for (var (control, depth) = (element, 0); control is not null && depth < 16; control = TreeWalker.RawViewWalker.GetParent(control), depth++)
+            {
+                var type = control.Current.ControlType;
+                if (type == ControlType.Document || type == ControlType.Edit || type == ControlType.Window) break;
+                if (!PointerReader.IsActionable(type)) continue;
+                var label = PointerReader.FirstControlLine(control.Current.Name) ?? PointerReader.FirstControlLine(current.Name);
+                return label is null ? null : new ReadingTarget(string.Join(".", control.GetRuntimeId()), label,
+                    control.Current.BoundingRectangle, false, "Menu / knap", ReadingKind.MenuItem);
+            }
+            for (var (provider, depth) = (element, 0); provider is not null && depth < 5; provider = TreeWalker.ControlViewWalker.GetParent(provider), depth++)
+            {
+                if (!provider.Current.BoundingRectangle.Contains(point) || !provider.TryGetCurrentPattern(TextPattern.Pattern, out var source))
+                    continue;
+                var pattern = (TextPattern)source;
+                var word = pattern.RangeFromPoint(point);
+                word.ExpandToEnclosingUnit(TextUnit.Word);
+                if (!word.GetBoundingRectangles().Any(r => !r.IsEmpty && Rect.Inflate(r, 24, 24).Contains(point))) return null;
+                var sequence = new DirectReadingSequence(provider, pattern, word);
+                try { sequence.First = sequence.TakeNext(); }
+                catch (InvalidOperationException error) { return Unavailable(id, current.BoundingRectangle, error.Message); }
+                if (sequence.First is not { } sentence) break;
+                return new ReadingTarget($"{id}:sentence:{sentence.Text}", sentence.Text,
+                    sentence.Range.GetBoundingRectangles().Aggregate(Rect.Empty, Rect.Union), true, "Sætning · dokument", ReadingKind.Sentence, sequence);
+            }
+            if ((current.ControlType == ControlType.Text || current.ControlType == ControlType.ToolTip) && PointerReader.CleanControlLabel(current.Name) is { } text)
+            {
+                var paragraph = SentenceNavigator.Split(text).Count() > 1;
+                return new ReadingTarget(id, text, current.BoundingRectangle, paragraph, "Synlig tekst", paragraph ? ReadingKind.Paragraph : ReadingKind.Sentence);
+            }
+            return Unavailable(id, current.BoundingRectangle, "Ingen digital tekst her. Brug Læs område her.");
         }
-        for (var (provider, depth) = (element, 0); provider is not null && depth < 5; provider = TreeWalker.ControlViewWalker.GetParent(provider), depth++)
-        {
-            if (!provider.Current.BoundingRectangle.Contains(point) || !provider.TryGetCurrentPattern(TextPattern.Pattern, out var source))
-                continue;
-            var pattern = (TextPattern)source;
-            var word = pattern.RangeFromPoint(point);
-            word.ExpandToEnclosingUnit(TextUnit.Word);
-            if (!word.GetBoundingRectangles().Any(r => !r.IsEmpty && Rect.Inflate(r, 24, 24).Contains(point))) return null;
-            var sequence = new DirectReadingSequence(provider, pattern, word);
-            try { sequence.First = sequence.TakeNext(); }
-            catch (InvalidOperationException error) { return Unavailable(id, current.BoundingRectangle, error.Message); }
-            if (sequence.First is not { } sentence) break;
-            return new ReadingTarget($"{id}:sentence:{sentence.Text}", sentence.Text,
-                sentence.Range.GetBoundingRectangles().Aggregate(Rect.Empty, Rect.Union), true, "Sætning · dokument", ReadingKind.Sentence, sequence);
-        }
-        if ((current.ControlType == ControlType.Text || current.ControlType == ControlType.ToolTip) && PointerReader.CleanControlLabel(current.Name) is { } text)
-        {
-            var paragraph = SentenceNavigator.Split(text).Count() > 1;
-            return new ReadingTarget(id, text, current.BoundingRectangle, paragraph, "Synlig tekst", paragraph ? ReadingKind.Paragraph : ReadingKind.Sentence);
-        }
-        return Unavailable(id, current.BoundingRectangle, "Ingen digital tekst her. Brug Læs område her.");
+        // The element under the pointer closed, as a tooltip or menu does: silent, as PointerReader is.
+        catch (ElementNotAvailableException) { return null; }
+        catch (COMException) { return null; }
     }
 
     private static ReadingTarget Unavailable(string id, Rect bounds, string message)

@@ -308,7 +308,8 @@ internal sealed class DirectReadingSequence
         return bounds;
     }
 
-    // The sentence handed out under a text, as the played-sentence callback names it.
+    // The sentence last played under a text, entered as its audio starts, so that a repeated
+    // text names the occurrence being played.
     private DirectSentence? Sentence(string text)
     {
         lock (_streamed) return _streamed.TryGetValue(text, out DirectSentence? sentence) ? sentence : null;
@@ -344,7 +345,6 @@ internal sealed class DirectReadingSequence
         {
             token.ThrowIfCancellationRequested();
             DirectSentence current = sentence;
-            lock (_streamed) _streamed[current.Text] = current;
             string[] chunks = TextChunker.SplitIntoNaturalChunks(current.Text, maxChunkChars)
                 .ToArray();
             int total = chunks.Sum(c => c.Length + (c.Length < maxChunkChars ? 1 : 0));
@@ -356,7 +356,7 @@ internal sealed class DirectReadingSequence
                     Text = chunks[i] + (chunks[i].Length < maxChunkChars ? " " : ""),
                     CompleteSentence = i == chunks.Length - 1,
                     FlushBoundary = i == chunks.Length - 1,
-                    BeforeAudio = i == 0 ? () => onPlayed(current) : null
+                    BeforeAudio = i == 0 ? () => { lock (_streamed) _streamed[current.Text] = current; onPlayed(current); } : null
                 };
             sentence = await Task.Run(TakeNext, token);
         }

@@ -32,7 +32,10 @@ internal static class NativeMenuReader
 
     /// <summary>A popup without a caption that another window owns: a menu, flyout or drop-down.</summary>
     internal static bool IsOwnedPopup(nint window) => window != 0 && GetWindow(window, 4 /* GW_OWNER */) != 0
-        && ((uint)NativeMethods.GetWindowLong(window, -16 /* GWL_STYLE */) & 0x80C00000u) == 0x80000000u;
+        && IsPopupStyle((uint)NativeMethods.GetWindowLong(window, -16 /* GWL_STYLE */));
+
+    /// <summary>WS_POPUP without WS_CAPTION, which is WS_BORDER and WS_DLGFRAME together: a border alone is no caption.</summary>
+    internal static bool IsPopupStyle(uint style) => (style & 0x80000000u) != 0 && (style & 0x00C00000u) != 0x00C00000u;
 
     /// <summary>The item of a window's menu bar or of an open popup menu at the point, by its text without accelerator and shortcut.</summary>
     internal static ReadingTarget? Read(int x, int y, bool allowOwnProcess)
