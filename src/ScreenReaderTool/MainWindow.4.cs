@@ -43,6 +43,7 @@ internal sealed partial class MainWindow : Window
                 }
                 TextPatternRange[] current = fd.pattern!.GetSelection();
                 if (NativeMethods.GetForegroundWindow() != fd.window || current.Length != 1 ||
+                    !System.Windows.Automation.Automation.Compare(AutomationElement.FocusedElement, fd.focus!) ||
                     current[0].CompareEndpoints(TextPatternRangeEndpoint.Start, fd.selected!, TextPatternRangeEndpoint.Start) != 0 ||
                     current[0].CompareEndpoints(TextPatternRangeEndpoint.End, fd.selected!, TextPatternRangeEndpoint.End) != 0 ||
                     fd.selected!.GetText(3001) != fd.text)
