@@ -35,6 +35,7 @@ internal sealed partial class MainWindow
             await ReadBackendAsync(png, null!, ++_readingGeneration, cancellation.Token);
         }
         catch (OperationCanceledException) { }
+        catch (Exception error) { ShowExperienceStatus("Kunne ikke læse området: " + error.Message); }
         finally
         {
             RestoreWindowAfterCapture(restore, restoreCompact);
@@ -54,7 +55,8 @@ internal sealed partial class MainWindow
         {
             WindowStyle = WindowStyle.None,
             AllowsTransparency = true,
-            Background = Brushes.Transparent,
+            // Alpha 1, not 0, in every theme (High Contrast has no dimming): Windows passes the mouse through alpha 0.
+            Background = new SolidColorBrush(Color.FromArgb(1, 0, 0, 0)),
             ResizeMode = ResizeMode.NoResize,
             ShowInTaskbar = false,
             Topmost = true,
