@@ -6,12 +6,12 @@ namespace ScreenReaderTool;
 internal sealed class LanguageFeatureService
 {
     private const string Install =
-        "Get-WindowsCapability -Online -Name 'Language.OCR~~~da-DK~*' | Add-WindowsCapability -Online; " +
-        "Write-Host 'Dansk tekstgenkendelse er installeret. Genstart NorriRia.'; Read-Host 'Tryk Enter for at lukke'";
+        "$added = Get-WindowsCapability -Online -Name 'Language.OCR~~~da-DK~*' | Add-WindowsCapability -Online; " +
+        "if ($added) { Write-Host 'Dansk tekstgenkendelse er installeret. Genstart NorriRia.' }; Read-Host 'Tryk Enter for at lukke'";
 
     /// <summary>Starts the install; throws when Windows refuses it or the user declines the elevation.</summary>
     public void StartElevatedInstall() => Process.Start(new ProcessStartInfo("powershell.exe",
-        ["-NoProfile", "-ExecutionPolicy", "Bypass", "-Command", Install])
+        ["-NoProfile", "-Command", Install])
     {
         UseShellExecute = true,
         Verb = "runas"
