@@ -11,7 +11,7 @@ internal sealed class App : Application
     [STAThread]
     public static void Main(string[] args)
     {
-        if (args.Length > 0 && args[0] == "--apply-update")
+        if (args.Length > 0 && args[0] == UpdateInstallLauncher.HelperFlag)
         {
             Environment.ExitCode = UpdateInstallLauncher.ApplyUpdate(args);
             return;

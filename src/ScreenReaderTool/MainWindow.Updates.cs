@@ -145,7 +145,7 @@ internal sealed partial class MainWindow : Window
         {
             if (_updateReminder is not null) _updateReminder.DeferredUntil = _updatesDeferredUntil;
         }
-        catch (IOException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             // The deferral still holds until NorriRia restarts.
         }

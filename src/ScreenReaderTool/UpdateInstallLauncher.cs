@@ -6,7 +6,7 @@ namespace ScreenReaderTool;
 
 /// <summary>
 /// Hands a checked MSI to Windows Installer. The client starts a copy of itself in the --apply-update helper mode
-/// and exits; the helper waits for the client to end, runs msiexec and starts the client again.
+/// and exits; the helper waits for the client to end, runs msiexec and starts the client again if it did not install.
 /// </summary>
 internal static class UpdateInstallLauncher
 {
@@ -75,6 +75,7 @@ internal static class UpdateInstallLauncher
             if (installed)
             {
                 try { File.Delete(request.PackagePath); } catch (IOException) { }
+                return 0; // The MSI starts NorriRia again itself (NORRIRIA_AUTORESTART=1).
             }
         }
         try
@@ -85,7 +86,7 @@ internal static class UpdateInstallLauncher
         {
             return 1;
         }
-        return installed ? 0 : 1;
+        return 1;
     }
 
     internal static (int ProcessId, int WaitSeconds, string ClientPath, string PackagePath, UpdateRelease Release)? ReadHelperArguments(IReadOnlyList<string> args)
