@@ -42,18 +42,8 @@ internal sealed class AccessNotice
     {
         var error = new NorriRiaApiException(code);
         var exhausted = error.Code == "DEMO_EXHAUSTED";
-        var retryable = error.Code is "PROVIDER_UNAVAILABLE" or "RATE_LIMITED" or "NETWORK_UNVERIFIED" or
-            "SESSION_EXPIRED" or "AUTH_FAILED" or "BACKEND_NOT_READY" or "VOICE_NOT_ALLOWED";
-        var title = error.Code switch
-        {
-            "DEMO_EXHAUSTED" => "Prøven er slut",
-            "NO_CREDIT" or "SCHOOL_SUSPENDED" => "Adgangen er sat på pause",
-            "DEVICE_LIMIT" or "USER_DISABLED" or "DEVICE_REVOKED" or "INSTALL_MISMATCH" => "Ingen adgang",
-            "CLIENT_UPDATE_REQUIRED" => "Opdatering kræves",
-            "USAGE_STORAGE_UNAVAILABLE" or "USAGE_INVALID" or "USAGE_CONFLICT" or "USAGE_FORBIDDEN" => "Forbruget kræver kontrol",
-            _ => "NorriRia er ikke klar"
-        };
+        var title = exhausted ? "Prøven er slut" : "NorriRia er ikke klar";
         return new(error.Code, title, error.UserMessage, exhausted ? SchoolRegistration : null,
-            canRetry && retryable, exhausted);
+            canRetry && !exhausted, exhausted);
     }
 }
