@@ -51,19 +51,21 @@ public sealed class NorriRiaApiClientTests
     public async Task ScribeSessionIsNormalisedOrRefusedWhenItBreaksTheContract()
     {
         string unit = "scribe_seconds";
-        _backend.Answer = (_, _, _) => FakeBackend.Json(200, new
+        _backend.Answer = (path, request, _) => path != "/api/public/v1/scribe-session" || request.Headers.Authorization is not { Scheme: "Bearer", Parameter: { } bearer }
+            ? FakeBackend.Json(401, new { error = new { code = "AUTH_FAILED" } }) : FakeBackend.Json(200, new
         {
-            scribe_session_id = Guid.NewGuid().ToString(), mode = "direct",
+            scribe_session_id = request.Headers.GetValues("Idempotency-Key").Single(), mode = "direct",
             usage_reporting = new { batch = true, recommended_interval_seconds = 60, max_batch_size = 100, unit },
             elevenlabs = new
             {
-                token = "scribe-token", token_type = "realtime_scribe", model = "scribe_v2_realtime", language = "da",
+                token = "scribe-" + bearer, token_type = "realtime_scribe", model = "scribe_v2_realtime", language = "da",
                 audio_format = "pcm_16000", commit_strategy = "vad", token_ttl_seconds = 120,
             },
         });
-        var session = await _client.ScribeSessionAsync(new DeviceRequest { InstallId = _installId }, "token", Guid.NewGuid(), default);
-        Assert.Equal(("scribe", "elevenlabs", "scribe-token", "scribe_v2_realtime", "pcm_16000"),
-            (session.Type, session.Provider, session.Token, session.ModelId, session.AudioFormat));
+        var key = Guid.NewGuid();
+        var session = await _client.ScribeSessionAsync(new DeviceRequest { InstallId = _installId }, "token", key, default);
+        Assert.Equal(("scribe", "elevenlabs", "scribe-token", "scribe_v2_realtime", "pcm_16000", key.ToString()),
+            (session.Type, session.Provider, session.Token, session.ModelId, session.AudioFormat, session.SessionId));
         Assert.InRange(session.ExpiresAt, DateTimeOffset.UtcNow.AddSeconds(100), DateTimeOffset.UtcNow.AddSeconds(121));
 
         unit = "characters";

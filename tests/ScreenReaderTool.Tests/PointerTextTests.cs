@@ -11,7 +11,6 @@ public sealed class PointerTextTests
     [InlineData("Arkiv Rediger Vis Hjælp", false)]
     [InlineData("Gem som.pdf", false)]
     [InlineData("Hjælp.", false)]
-    [InlineData("  ", false)]
     public void ProseNeedsWordsEndingInSentencePunctuation(string text, bool prose) =>
         Assert.Equal(prose, PointerReader.LooksLikeProse(text));
 

@@ -12,8 +12,8 @@ public sealed class SettingsAndDictationTests
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
         try
         {
-            new ProgramSettings { ElevenLabsVoiceId = "stemme-2", ElevenLabsVoiceName = "Anna", ElevenLabsPacingMode = "fast", ReadAfterSpellingCorrection = false }.Save();
             Assert.StartsWith(data, AppPaths.SettingsFile);
+            new ProgramSettings { ElevenLabsVoiceId = "stemme-2", ElevenLabsVoiceName = "Anna", ElevenLabsPacingMode = "fast", ReadAfterSpellingCorrection = false }.Save();
             var loaded = ProgramSettings.Load();
             Assert.Equal(("stemme-2", "Anna", "fast", false),
                 (loaded.ElevenLabsVoiceId, loaded.ElevenLabsVoiceName, loaded.ElevenLabsPacingMode, loaded.ReadAfterSpellingCorrection));

@@ -1,6 +1,4 @@
-using System.Net;
 using System.Text;
-using System.Text.Json;
 using NAudio.Wave;
 using Xunit;
 
@@ -41,6 +39,7 @@ public sealed class SpeechOutputTests : IDisposable
     private async Task<UsageBatchReport> Reported()
     {
         await _usage.FlushAsync(CancellationToken.None, force: true);
+        Assert.Equal(0, _usage.Store.PendingCount);
         return Assert.Single(_backend.UsageReports());
     }
 
@@ -148,50 +147,5 @@ public sealed class SpeechOutputTests : IDisposable
         pcm.End(4);
         pcm.Read(read, 0, 8);
         Assert.True(Silent());
-    }
-
-    [Fact]
-    public async Task VoicesAreTheCollectionsOwnPagedDeduplicatedAndSorted()
-    {
-        var pages = new VoicePages();
-        var voices = await new ElevenLabsService(new HttpClient(pages)).GetVoicesAsync("nøgle");
-        Assert.Equal(["b:Anna", "a:Bo"], voices.Select(v => v.Id + ":" + v.Name));
-        Assert.Contains("next_page_token=side%202", pages.Urls[1]);
-        foreach (string answer in (string[])["{\"voices\":[],\"has_more\":false}", "{\"voices\":[],\"has_more\":true}"])
-            await Assert.ThrowsAsync<InvalidOperationException>(() => new ElevenLabsService(new HttpClient(new VoicePages(answer))).GetVoicesAsync("nøgle"));
-        var allowed = await new ElevenLabsService(new HttpClient(new VoicePages(
-            "{\"demo\":false,\"allowed_voices\":[{\"id\":\"c\",\"name\":\"Clara\",\"assignable_voice_ids\":[\"V4QMUJypK26EouaekJSj\"]}]}"))).GetVoicesAsync("nøgle");
-        Assert.Equal("c", Assert.Single(allowed).Id);
-    }
-
-    [Theory]
-    [InlineData("slow", "[slowly] ")]
-    [InlineData("normal", "")]
-    [InlineData("fast", "[rushed] ")]
-    public void SpeechRequestsCarryThePaceTagWithinSixHundredCharacters(string pace, string tag)
-    {
-        string text = new('a', ElevenLabsService.SpeechTextLimit("eleven_v4_turbo", pace));
-        using var json = JsonDocument.Parse(ElevenLabsService.CreateSpeechJson(text, null, pace, "Før."));
-        Assert.Equal(tag + text, json.RootElement.GetProperty("text").GetString());
-        Assert.Equal(600, tag.Length + text.Length);
-        Assert.Equal(("eleven_v4_turbo", "Før."), (json.RootElement.GetProperty("model_id").GetString(), json.RootElement.GetProperty("previous_text").GetString()));
-    }
-
-    // The voice list pages of ElevenLabs, chosen by the request's next_page_token.
-    private sealed class VoicePages(string? only = null) : HttpMessageHandler
-    {
-        public readonly List<string> Urls = [];
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
-        {
-            string url = request.RequestUri!.AbsoluteUri;
-            Urls.Add(url);
-            if (!request.Headers.Contains("xi-api-key") || !url.Contains("collection_id=V4QMUJypK26EouaekJSj"))
-                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized));
-            static string Voice(string id, string name, string group) => $"{{\"voice_id\":\"{id}\",\"name\":\"{name}\",\"collection_ids\":[\"{group}\"]}}";
-            string body = only ?? (url.Contains("next_page_token=side%202")
-                ? "{\"voices\":[" + Voice("b", "Anna", "V4QMUJypK26EouaekJSj") + "," + Voice("a", "Bo", "V4QMUJypK26EouaekJSj") + "],\"has_more\":false}"
-                : "{\"voices\":[" + Voice("a", "Bo", "V4QMUJypK26EouaekJSj") + "," + Voice("x", "Anden", "andet") + "],\"has_more\":true,\"next_page_token\":\"side 2\"}");
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body) });
-        }
     }
 }

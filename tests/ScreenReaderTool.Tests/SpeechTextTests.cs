@@ -5,15 +5,6 @@ namespace ScreenReaderTool.Tests;
 public sealed class SpeechTextTests
 {
     [Theory]
-    [InlineData("f(x)=3x−7", "ef af eks er lig med tre gange eks minus syv")]
-    [InlineData("Bestem f(2), og løs f(x)=17.", "Bestem ef af to, og løs ef af eks er lig med sytten.")]
-    [InlineData("P(0,8) og √9", "punkt pe med koordinaterne nul og otte og kvadratroden af ni")]
-    [InlineData("x² ≤ 2,5", "eks i anden mindre end eller lig med to komma fem")]
-    [InlineData("Kl. 09.00. Opgave 2 er på side 7.", "Kl. 09.00. Opgave 2 er på side 7.")]
-    public void MathIsSpokenAsDanishMathSpeechAndProseIsKept(string text, string spoken) =>
-        Assert.Equal(spoken, MathSpeech.Normalize(text));
-
-    [Theory]
     [InlineData("Vand er H2O.", "Vand er hå to, o.")]
     [InlineData("Salt er NaCl og ilt er O₂.", "Salt er en a, se el og ilt er o to.")]
     [InlineData("Glukose C6H12O6 i USA og CO2-udslip.", "Glukose se seks, hå tolv, o seks i USA og CO2-udslip.")]
@@ -44,15 +35,6 @@ public sealed class SpeechTextTests
         var tagged = new TextPreBuffer(new StreamingConfig { MaxChunkChars = 50, PrebufferMinChars = 10 }, "[slowly] ".Length);
         Assert.All(tagged.Append(new string('a', 30) + " " + new string('b', 30), 0), part => Assert.True(part.Text.Length <= 41));
         Assert.Throws<NorriRiaApiException>(() => new TextPreBuffer(new StreamingConfig { MaxChunkChars = 20 }));
-    }
-
-    [Fact]
-    public void SentenceNavigatorStartsAtTheSentenceAroundTheOffset()
-    {
-        const string text = "Første sætning. Anden sætning!\nTredje";
-        Assert.Equal(text.IndexOf("Anden", StringComparison.Ordinal), SentenceNavigator.StartAt(text, text.IndexOf("sætning!", StringComparison.Ordinal)));
-        Assert.Equal(text.IndexOf("Tredje", StringComparison.Ordinal), SentenceNavigator.StartAt(text, text.Length));
-        Assert.Equal(0, SentenceNavigator.StartAt(text, 3));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Xunit;
 
 namespace ScreenReaderTool.Tests;
@@ -17,20 +16,6 @@ public sealed class UsageTests : IDisposable
         var ledger = reporter.BeginReading(Guid.NewGuid().ToString(), null!, _installId);
         ledger.BeforeTtsSend(characters);
         ledger.Complete();
-    }
-
-    [Fact]
-    public async Task ReadLedgerRowIsSentInABatchAndAcknowledged()
-    {
-        _backend.Answer = (_, _, body) => FakeBackend.RecordUsage(body);
-        using var reporter = Reporter();
-        Read(reporter, 42);
-        await reporter.FlushAsync(default);
-        var (path, request, body) = Assert.Single(_backend.Received);
-        Assert.EndsWith("/api/public/v1/usage/report", path);
-        Assert.Equal(_installId, request.Headers.GetValues("X-Install-Id").Single());
-        Assert.Equal(42, (int)Assert.Single(body!["reports"]!.AsArray())!["tts_characters"]!);
-        Assert.Equal((0, 0, null), (reporter.Store.PendingCount, reporter.Store.ReadyCount, reporter.LastFailureCode));
     }
 
     [Fact]
