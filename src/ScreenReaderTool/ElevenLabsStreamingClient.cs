@@ -61,7 +61,7 @@ internal sealed class ElevenLabsStreamingClient(Action<string>? trace = null,
         long last = Stopwatch.GetTimestamp(), audioBytes = 0, sentCharacters = 0, alignedCharacters = 0;
         // Text to Speech: each marker waits for the audio that speaks the first character of its text.
         var markers = new ConcurrentQueue<(long At, Action Marker)>();
-        bool textSent = false, ending = false;
+        bool ending = false;
         async Task EndTurn(bool readingEnds = false)
         {
             Volatile.Write(ref ending, readingEnds);
@@ -110,7 +110,7 @@ internal sealed class ElevenLabsStreamingClient(Action<string>? trace = null,
                 if (item.BeforeAudio is { } before)
                 {
                     // Dialogue audio says nothing of its text: the marked text waits until the audio before it has ended.
-                    if (dialogue && textSent) await EndTurn();
+                    if (dialogue && sentCharacters > 0) await EndTurn();
                     if (dialogue) before(); else markers.Enqueue((sentCharacters, before));
                 }
                 beforeTextSend?.Invoke(spoken.Length);
@@ -119,7 +119,6 @@ internal sealed class ElevenLabsStreamingClient(Action<string>? trace = null,
                     : new { text = spoken, flush = item.CompleteSentence || item.FlushBoundary }, active.Token);
                 Volatile.Write(ref last, Stopwatch.GetTimestamp());
                 sentCharacters += Spoken(spoken);
-                textSent = true;
             }
             await EndTurn(readingEnds: true);
             trace?.Invoke("ElevenLabs reading complete; PCM bytes=" + audioBytes);
