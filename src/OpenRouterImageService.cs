@@ -171,6 +171,6 @@ Returner kun den færdige oplæsningstekst.
             if (content.StartsWith("{", StringComparison.Ordinal) || content.Contains("```") || Regex.IsMatch(content, @"\*\*|(?m)^\s*#{1,6}\s|\\(?:frac|sqrt|begin)\b|\\[\[\(]")) throw new InvalidOperationException("AI-svaret var ikke ren oplæsningstekst. Prøv igen med et mindre udsnit.");
             return new(content);
         }
-        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or ArgumentException) { throw new InvalidOperationException("AI returnerede et ugyldigt svar. Ingen ufuldstændig aflæsning bliver læst op."); }
+        catch (Exception exception) when (exception is JsonException or KeyNotFoundException or ArgumentException or IndexOutOfRangeException) { throw new InvalidOperationException("AI returnerede et ugyldigt svar. Ingen ufuldstændig aflæsning bliver læst op."); }
     }
 }

@@ -85,9 +85,9 @@ internal sealed class ReadSessionManager(
 		if (bootstrap == null) throw new NorriRiaApiException("AUTH_FAILED");
 		// Without a voice list only the default voice may be requested.
 		if (bootstrap.Voices == null || bootstrap.Voices.Length == 0) voice = "";
-		if (_session != null && _owner == owner && _voice == voice && _pace == pace
+		if (_session is { } cached && _owner == owner && _voice == voice && _pace == pace
 			&& eleven.IsOpen && openai.IsOpen)
-			return _session;
+			return cached;
 		if (bootstrap.Mode == "claim_required") throw new NorriRiaApiException("DEMO_EXHAUSTED");
 		if (bootstrap.Mode != "demo" && (bootstrap.Mode != "active" || credential == null))
 			throw new NorriRiaApiException("AUTH_FAILED");

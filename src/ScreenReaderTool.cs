@@ -49,7 +49,7 @@ internal sealed partial class MainWindow : Window
         ToolTipService.SetShowDuration(button, 10000);
         button.Click += (_, _) => action();
         var template = new ControlTemplate(typeof(System.Windows.Controls.Button));
-        var border = new FrameworkElementFactory(typeof(Border));
+        var border = new FrameworkElementFactory(typeof(Border), "RootBorder");
         border.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
         border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
         border.SetValue(Border.BorderBrushProperty, new TemplateBindingExtension(Control.BorderBrushProperty));
@@ -60,11 +60,11 @@ internal sealed partial class MainWindow : Window
         border.AppendChild(presenter);
         template.VisualTree = border;
         var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-        hover.Setters.Add(new Setter(Control.BackgroundProperty, SubtleSurfaceBrush));
+        hover.Setters.Add(new Setter(Border.BackgroundProperty, SubtleSurfaceBrush, "RootBorder"));
         template.Triggers.Add(hover);
         var focus = new Trigger { Property = UIElement.IsKeyboardFocusedProperty, Value = true };
-        focus.Setters.Add(new Setter(Control.BorderThicknessProperty, new Thickness(2)));
-        focus.Setters.Add(new Setter(Control.BorderBrushProperty, PrimaryBrush));
+        focus.Setters.Add(new Setter(Border.BorderThicknessProperty, new Thickness(2), "RootBorder"));
+        focus.Setters.Add(new Setter(Border.BorderBrushProperty, PrimaryBrush, "RootBorder"));
         template.Triggers.Add(focus);
         var pressed = new Trigger { Property = ButtonBase.IsPressedProperty, Value = true };
         pressed.Setters.Add(new Setter(UIElement.OpacityProperty, 0.65));

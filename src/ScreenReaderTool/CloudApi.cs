@@ -211,8 +211,8 @@ VALUES($ref,$session,$owner,0,0,0,$ready,$writer,$pid,$start,$created,$scribe,$s
                 using var command = db.CreateCommand();
                 command.CommandText = """
 SELECT count(*) FROM (SELECT CASE
-WHEN usage_bucket_id IS NOT NULL AND sealed=0 AND openai_usage_incomplete=0
-THEN owner || ':' || usage_bucket_id || ':' || (scribe_seconds IS NOT NULL)
+WHEN sealed=0 AND openai_usage_incomplete=0
+THEN owner || ':' || ifnull('bucket:' || usage_bucket_id, 'session:' || read_session_id) || ':' || (scribe_seconds IS NOT NULL OR scribe_metadata IS NOT NULL)
 ELSE client_ref END AS report_key
 FROM usage_outbox WHERE ready=1 AND blocked_code IS NULL GROUP BY report_key)
 """;

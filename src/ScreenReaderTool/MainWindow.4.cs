@@ -134,7 +134,21 @@ internal sealed partial class MainWindow : Window
             else if (fd.corrected != fd.text)
             {
                 failedStage = "udklipsholder";
-                var oldClipboard = await RetryFixClipboardAsync(() => Clipboard.GetDataObject());
+                var oldClipboard = await RetryFixClipboardAsync(() =>
+                {
+                    // GetDataObject is a live view of the clipboard: copy its data before the corrected text replaces it.
+                    var live = Clipboard.GetDataObject();
+                    var copy = new DataObject();
+                    foreach (string format in live.GetFormats(false))
+                    {
+                        try
+                        {
+                            if (live.GetData(format, false) is { } data) copy.SetData(format, data, false);
+                        }
+                        catch (System.Runtime.InteropServices.ExternalException) { }
+                    }
+                    return copy;
+                });
                 await RetryFixClipboardAsync(() =>
                 {
                     Clipboard.SetText(fd.corrected);

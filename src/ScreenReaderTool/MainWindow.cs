@@ -224,6 +224,7 @@ internal sealed partial class MainWindow : Window
         RefreshSpeedButton(_slowButton);
         RefreshSpeedButton(_normalButton);
         RefreshSpeedButton(_fastButton);
+        foreach (var button in _settingsSpeedButtons) RefreshSpeedButton(button);
     }
 
     private void RefreshSpeedButton(Button? button)
@@ -372,10 +373,12 @@ internal sealed partial class MainWindow : Window
         speedContent.Children.Add(SettingsHeading("Hastighed", "\uEC4A"));
         var speedGrid = new Grid();
         for (int i = 0; i < 3; i++) speedGrid.ColumnDefinitions.Add(new ColumnDefinition());
-        _slowButton = CreateSpeedButton("Langsom", "slow", "\uEA79");
-        _normalButton = CreateSpeedButton("Normal", "normal", "\uEC49");
-        _fastButton = CreateSpeedButton("Hurtig", "fast", "\uEC4A");
-        var speedButtons = new[] { _slowButton, _normalButton, _fastButton };
+        var speedButtons = _settingsSpeedButtons = new[]
+        {
+            CreateSpeedButton("Langsom", "slow", "\uEA79"),
+            CreateSpeedButton("Normal", "normal", "\uEC49"),
+            CreateSpeedButton("Hurtig", "fast", "\uEC4A")
+        };
         for (int i = 0; i < speedButtons.Length; i++)
         {
             speedButtons[i].Margin = new Thickness(i == 0 ? 0 : 4, 0, i == 2 ? 0 : 4, 0);

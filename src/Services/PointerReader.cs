@@ -43,18 +43,26 @@ internal sealed class PointerReader : IPointerReader
             if (NativeMenuReader.GetWindowRect(popupWindow, out var popupRect))
                 capture = Rectangle.Intersect(monitor, Rectangle.FromLTRB(popupRect.Left, popupRect.Top, popupRect.Right, popupRect.Bottom));
             var bitmap = capture.Width > 1 && capture.Height > 1 ? ScreenCaptureService.Capture(capture) : null;
-            var direct = ReadAccessible(element!, x, y, _allowOwnProcess);
-            if (tooltip is not null || NativeMenuReader.IsOwnedPopup(popupWindow))
+            try
             {
-                if (element is not null && (_allowOwnProcess || element.Current.ProcessId != Environment.ProcessId) && !element.Current.IsPassword && direct.MenuBounds is null)
-                    direct = new AccessibleReading(new ReadingTarget("popup", "", new Rect(capture.Left, capture.Top, capture.Width, capture.Height), false, "Popup · synlig sætning", ReadingKind.Sentence), false, null, true);
+                var direct = ReadAccessible(element!, x, y, _allowOwnProcess);
+                if (tooltip is not null || NativeMenuReader.IsOwnedPopup(popupWindow))
+                {
+                    if (element is not null && (_allowOwnProcess || element.Current.ProcessId != Environment.ProcessId) && !element.Current.IsPassword && direct.MenuBounds is null)
+                        direct = new AccessibleReading(new ReadingTarget("popup", "", new Rect(capture.Left, capture.Top, capture.Width, capture.Height), false, "Popup · synlig sætning", ReadingKind.Sentence), false, null, true);
+                }
+                return (
+                    (ReadingTarget?)null,
+                    direct.DocumentBounds ?? element?.Current.BoundingRectangle ?? Rect.Empty,
+                    capture,
+                    bitmap,
+                    direct);
             }
-            return (
-                (ReadingTarget?)null,
-                direct.DocumentBounds ?? element?.Current.BoundingRectangle ?? Rect.Empty,
-                capture,
-                bitmap,
-                direct);
+            catch
+            {
+                bitmap?.Dispose();
+                throw;
+            }
         }, cancellationToken).ConfigureAwait(false);
         if (snapshot.Item1 is not null)
             return snapshot.Item1;

@@ -183,7 +183,7 @@ internal sealed partial class MainWindow
             SaveElementPreview((FrameworkElement)popup.Child, Path.Combine(AppContext.BaseDirectory, "voice-menu.png"),
                 (int)Math.Ceiling(popup.Child.RenderSize.Width), (int)Math.Ceiling(popup.Child.RenderSize.Height));
             expander.Collapse();
-            Require(_slowButton is not null && _normalButton is not null && _fastButton is not null,
+            Require(_settingsSpeedButtons.Length == 3,
                 "Hastighedsvælgeren findes i Indstillinger");
             var updatesPanel = Visuals<System.Windows.Controls.Expander>(
                 (FrameworkElement)settings.Content!).Single();

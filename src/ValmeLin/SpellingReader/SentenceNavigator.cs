@@ -9,7 +9,7 @@ internal static class SentenceNavigator
         {
             if (text[i] is not ('.' or '!' or '?' or '\n'))
                 continue;
-            if (i + 1 < text.Length && char.IsWhiteSpace(text[i + 1]))
+            if (text[i] == '\n' || i + 1 < text.Length && char.IsWhiteSpace(text[i + 1]))
             {
                 var start = i + 1;
                 while (start < text.Length && char.IsWhiteSpace(text[start])) start++;

@@ -29,6 +29,7 @@ internal sealed partial class MainWindow : Window
     private Button? _slowButton;
     private Button? _normalButton;
     private Button? _fastButton;
+    private Button[] _settingsSpeedButtons = [];
     private Button? _installButton;
     private TextBlock? _settingsFeatureStatusText;
     private ComboBox? _elevenLabsVoicePicker;
