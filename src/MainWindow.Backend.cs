@@ -102,8 +102,7 @@ internal sealed partial class MainWindow : Window
                 using var config = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "norriria.config.json")));
                 baseUrl = config.RootElement.GetProperty("api_base_url").GetString();
             }
-            var backend = new NorriRiaApiClient(baseUrl!);
-            _backend = backend;
+            _backend = new NorriRiaApiClient(baseUrl!);
         }
         try
         {
@@ -228,8 +227,7 @@ internal sealed partial class MainWindow : Window
             }
             if (!await ActivateSchoolEmailAsync(_activationUsername!)) return;
         }
-        BootstrapResponse? response;
-        response = _deviceToken is null ? _bootstrap : new BootstrapResponse { Mode = "active", SchoolName = _licenseSchoolName, Controls = new() };
+        BootstrapResponse? response = _deviceToken is null ? _bootstrap : new BootstrapResponse { Mode = "active", SchoolName = _licenseSchoolName, Controls = new() };
         if (response is null) return;
         if (_disposing) return;
         if (response.Voices is null or { Length: 0 })

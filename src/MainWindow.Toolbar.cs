@@ -369,8 +369,7 @@ internal sealed partial class MainWindow : Window
         {
             _reader?.Stop();
             _speech.Stop();
-            var generation = ++_readingGeneration;
-            _ = ReadBackendAsync(null, text, generation, _backendLifetime.Token);
+            _ = ReadBackendAsync(null, text, ++_readingGeneration, _backendLifetime.Token);
             return;
         }
         _currentSpeechText = text;

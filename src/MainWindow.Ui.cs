@@ -447,7 +447,7 @@ internal sealed partial class MainWindow
         root.Children.Add(statusRow);
         UpdateExperienceButtons();
         RefreshVoiceStatus();
-        var toolbarSurface = new Border
+        return new Border
         {
             Child = root,
             CornerRadius = new CornerRadius(10),
@@ -457,6 +457,5 @@ internal sealed partial class MainWindow
             Padding = new Thickness(7, 6, 7, 6),
             Margin = new Thickness(2)
         };
-        return toolbarSurface;
     }
 }

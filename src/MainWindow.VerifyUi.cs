@@ -11,7 +11,6 @@ using WpfBrushes = System.Windows.Media.Brushes;
 using WpfColor = System.Windows.Media.Color;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
 using WpfMouse = System.Windows.Input.Mouse;
-using WpfProbe = System.Windows.Automation.AutomationProperties;
 using WpfSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 using FormMessageBox = System.Windows.Forms.MessageBox;
 using FormKeysEventArgs = System.Windows.Forms.KeyEventArgs;
@@ -77,7 +76,7 @@ internal sealed partial class MainWindow : Window
         Expect(report, _updatePrompt is null && _updatePackage is not null, "En udsat opdatering bevarer downloadet og viser ingen ny påmindelse");
         release.Mandatory = true;
         RefreshUpdateSection();
-        var laterButton = ((StackPanel)((Decorator)_updateSection!).Child).Children.OfType<Button>().Single(b => Equals(b.Tag, "Later"));
+        var laterButton = ((StackPanel)_updateSection!.Child).Children.OfType<Button>().Single(b => Equals(b.Tag, "Later"));
         Expect(report, _updateStatus.Text.Contains("påkrævet") && laterButton.Visibility == Visibility.Visible, "Eleven kan også vente 24 timer med en påkrævet opdatering");
         _updateIdleSince = null;
         await TryInstallPendingUpdateAsync();

@@ -106,7 +106,7 @@ internal sealed class NorriRiaApiClient : INorriRiaApiClient, IDisposable
             if (!(Guid.TryParse(row.UsageBucketId, out _) && Guid.TryParse(row.ClientRef, out _) && row.ReadSessionId is null && row.OpenaiTokens is >= 0 and <= int.MaxValue && row.TtsCharacters is >= 0 and <= int.MaxValue && (row.ScribeSeconds is null || row.ScribeSeconds is >= 0 and <= int.MaxValue))
                 || row.ScribeSeconds is not null && (row.OpenaiTokens > 0 || row.TtsCharacters > 0 || row.OpenaiUsageIncomplete))
                 throw new NorriRiaApiException("USAGE_INVALID");
-        object[] reports = r.Reports.Select(row => row.ScribeSeconds is null ? (object)row : row.UsageBucketId is null ? (object)new { row.ReadSessionId, ScribeSeconds = row.ScribeSeconds.Value, row.ClientRef } : new { row.UsageBucketId, ScribeSeconds = row.ScribeSeconds.Value, row.ClientRef }).ToArray();
+        object[] reports = r.Reports.Select(row => row.ScribeSeconds is null ? row : row.UsageBucketId is null ? (object)new { row.ReadSessionId, ScribeSeconds = row.ScribeSeconds.Value, row.ClientRef } : new { row.UsageBucketId, ScribeSeconds = row.ScribeSeconds.Value, row.ClientRef }).ToArray();
         return Send<UsageBatchResponse>("api/public/v1/usage/report", new { reports }, t, null, c, expectedStatus: 200, trialInstallId: t is null ? r.InstallId : null);
     }
     public Task<HeartbeatResponse> HeartbeatAsync(InstallRequest r, string? t, CancellationToken c) => Send<HeartbeatResponse>("api/public/v1/device/heartbeat", null, t, null, c, expectedStatus: 200);

@@ -160,7 +160,7 @@ internal sealed class PointerReader : IPointerReader
         var text = string.Join(" ", selection.Select(item => item.Text));
         if (text.Length > 2400) text = text[..2400];
         var paragraph = hint == ReadingKind.Paragraph || selection.Count > 1 || SentenceNavigator.Split(text).Count() > 1;
-        var bounds = selection.Aggregate((Rect)selection[0].Bounds, (a, b) => Rect.Union(a, b.Bounds));
+        var bounds = selection.Aggregate(selection[0].Bounds, (a, b) => Rect.Union(a, b.Bounds));
         bounds.Offset(region.Left, region.Top);
         return new ReadingTarget($"ocr-block:{window}:{bounds}:{text}", text, bounds, paragraph, paragraph ? "Afsnit · OCR" : "Sætning · OCR", paragraph ? ReadingKind.Paragraph : ReadingKind.Sentence);
     }

@@ -74,9 +74,9 @@ internal sealed partial class MainWindow
                     new Rect(button.RenderSize));
                 Require(bounds.Right <= toolbar.ActualWidth && bounds.Bottom <= toolbar.ActualHeight
                         && button.ToolTip is not null,
-                    AutomationProperties.GetName((DependencyObject)button) + " passer og har hover-tekst");
+                    AutomationProperties.GetName(button) + " passer og har hover-tekst");
                 Require((button.Content is Controls.Viewbox) && Visuals<Shapes.Path>((FrameworkElement)button.Content).Any(
-                    p => !p.Data.Bounds.IsEmpty), AutomationProperties.GetName((DependencyObject)button)
+                    p => !p.Data.Bounds.IsEmpty), AutomationProperties.GetName(button)
                     + " har et indbygget vektorikon uden Windows-ikonfont");
             }
             Require(buttons[0].ToolTip!.ToString()!.Contains("Ctrl + Shift + L")
