@@ -221,7 +221,7 @@ internal sealed partial class MainWindow : Window
             {
                 ReadingKind.MenuItem => [target.Text],
                 ReadingKind.Sentence => [target.Text],
-                ReadingKind.Paragraph => TextChunker.SplitIntoNaturalChunks(target.Text, 600),
+                ReadingKind.Paragraph => TextChunker.SplitIntoNaturalChunks(target.Text, TextChunker.SpeechChunkLength),
                 _ => []
             };
             SpeechSequenceContext context = new();

@@ -113,7 +113,7 @@ internal static class JsonSocket
     {
         try
         {
-            while (true) using (var document = await Receive(socket, -1, lifetime.Token))
+            while (true) using (var document = await Receive(socket, Timeout.Infinite, lifetime.Token))
                     await events.Writer.WriteAsync(document.RootElement.Clone(), lifetime.Token);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }

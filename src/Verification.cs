@@ -908,7 +908,7 @@ internal static class Verification
             using var speedRequest = JsonDocument.Parse(
                 ElevenLabsService.CreateSpeechJson(new string('a', maximumPlainText), null, speed));
             var processed = speedRequest.RootElement.GetProperty("text").GetString()!;
-            Check(processed.Length <= 600 && (speed == "normal"
+            Check(processed.Length <= TextChunker.SpeechChunkLength && (speed == "normal"
                 ? !processed.StartsWith('[')
                 : processed.StartsWith(speed == "slow" ? "[slowly] " : "[rushed] ")),
                 "V4 Turbo: " + speed + " giver korrekt tempo og højst 600 tegn inklusive tempo-tag", report);
@@ -1030,7 +1030,7 @@ internal static class Verification
         return JsonDocument.Parse(message.ToArray());
     }
 
-    internal static string[] SplitChunks(string text, int length = 600) => TextChunker.SplitIntoNaturalChunks(text, length).ToArray();
+    internal static string[] SplitChunks(string text, int length = TextChunker.SpeechChunkLength) => TextChunker.SplitIntoNaturalChunks(text, length).ToArray();
 
     private static async Task<ReadingTarget?> ReadDigitalAsync(ProbeDocument control, string word, string id, IntPtr windowHandle)
     {

@@ -323,8 +323,8 @@ internal sealed partial class MainWindow
             Require(true, "");
             const string longTextSeed = "langeord";
             var longText = string.Join(" ", Enumerable.Repeat(longTextSeed, 400));
-            var chunks = TextChunker.SplitIntoNaturalChunks(longText, 600);
-            Require(chunks.All(chunk => chunk.Length <= 600), "Lang tekst overholder grænsen i hver bid");
+            var chunks = TextChunker.SplitIntoNaturalChunks(longText, TextChunker.SpeechChunkLength);
+            Require(chunks.All(chunk => chunk.Length <= TextChunker.SpeechChunkLength), "Lang tekst overholder grænsen i hver bid");
 
             ShowSettingsWindow();
             var settingsAfterLongText = _settingsWindow!;
