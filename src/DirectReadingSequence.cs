@@ -62,7 +62,7 @@ internal sealed class DirectReadingSequence
             return heading;
         }
 
-        Automation.Text.TextPatternRange word = _cursor.Clone();
+        Automation.Text.TextPatternRange excerpt = _cursor.Clone();
         bool extended = false;
         if (_initial)
         {
@@ -79,35 +79,35 @@ internal sealed class DirectReadingSequence
 
             // Look back a bounded distance, clamped to the enclosing paragraph. This is
             // only a lower-bound search, not a recovery claim.
-            word.MoveEndpointByUnit(
+            excerpt.MoveEndpointByUnit(
                 Automation.Text.TextPatternRangeEndpoint.Start,
                 Automation.Text.TextUnit.Character, -4 * 1024);
-            if (word.CompareEndpoints(
+            if (excerpt.CompareEndpoints(
                     Automation.Text.TextPatternRangeEndpoint.Start, enclosing,
                     Automation.Text.TextPatternRangeEndpoint.Start) < 0)
-                word.MoveEndpointByRange(
+                excerpt.MoveEndpointByRange(
                     Automation.Text.TextPatternRangeEndpoint.Start, enclosing,
                     Automation.Text.TextPatternRangeEndpoint.Start);
-            else extended = word.CompareEndpoints(
+            else extended = excerpt.CompareEndpoints(
                     Automation.Text.TextPatternRangeEndpoint.Start, enclosing,
                     Automation.Text.TextPatternRangeEndpoint.Start) > 0;
         }
-        word.MoveEndpointByUnit(
+        excerpt.MoveEndpointByUnit(
             Automation.Text.TextPatternRangeEndpoint.End,
             Automation.Text.TextUnit.Character, 8 * 1024);
-        if (word.CompareEndpoints(
+        if (excerpt.CompareEndpoints(
                 Automation.Text.TextPatternRangeEndpoint.End, document,
                 Automation.Text.TextPatternRangeEndpoint.End) > 0)
-            word.MoveEndpointByRange(
+            excerpt.MoveEndpointByRange(
                 Automation.Text.TextPatternRangeEndpoint.End, document,
                 Automation.Text.TextPatternRangeEndpoint.End);
 
-        Automation.Text.TextPatternRange text = word.Clone();
+        Automation.Text.TextPatternRange text = excerpt.Clone();
         text.MoveEndpointByRange(Automation.Text.TextPatternRangeEndpoint.End, _cursor,
             Automation.Text.TextPatternRangeEndpoint.Start);
         int offset = text.GetText(-1).Length;
 
-        string raw = word.GetText(-1);
+        string raw = excerpt.GetText(-1);
         DigitalSentenceParser.Span span = DigitalSentenceParser.Spans(raw)
             .FirstOrDefault(s => s.End > offset && !string.IsNullOrWhiteSpace(
                 raw[s.Start..s.End]));
@@ -126,7 +126,7 @@ internal sealed class DirectReadingSequence
                 return TakeNext();
             }
         }
-        if (span.End == raw.Length && word.CompareEndpoints(
+        if (span.End == raw.Length && excerpt.CompareEndpoints(
                 Automation.Text.TextPatternRangeEndpoint.End, document,
                 Automation.Text.TextPatternRangeEndpoint.End) < 0)
             throw new InvalidOperationException(
@@ -135,7 +135,7 @@ internal sealed class DirectReadingSequence
             throw new InvalidOperationException(
                 "Sætningens start kan ikke hentes. Brug Læs område her.");
         string sentence = raw[span.Start..span.End];
-        Automation.Text.TextPatternRange range = Locate(word, raw, span.Start, span.End);
+        Automation.Text.TextPatternRange range = Locate(excerpt, raw, span.Start, span.End);
         _initial = false;
         Advance(range);
         return _last = new DirectSentence(
@@ -226,20 +226,20 @@ internal sealed class DirectReadingSequence
             // is read whole as a heading.
             Automation.Text.TextPatternRange full = cursor.Clone();
             full.ExpandToEnclosingUnit(Automation.Text.TextUnit.Paragraph);
-            string pending = full.GetText(401).Trim();
-            Rect[] pendingBounds = full.GetBoundingRectangles()
+            string paragraph = full.GetText(401).Trim();
+            Rect[] paragraphBounds = full.GetBoundingRectangles()
                 .Where(r => !r.IsEmpty && r.Width > 2 && r.Height > 0).ToArray();
-            Rect pendingUnion = pendingBounds.Aggregate(Rect.Empty, Rect.Union);
+            Rect paragraphUnion = paragraphBounds.Aggregate(Rect.Empty, Rect.Union);
             if (full.CompareEndpoints(
                     Automation.Text.TextPatternRangeEndpoint.End, cursor,
                     Automation.Text.TextPatternRangeEndpoint.Start) > 0 &&
-                pending.Length > 1 && pending.Length <= 400 &&
+                paragraph.Length > 1 && paragraph.Length <= 400 &&
                 // Text ending in sentence punctuation is not a heading.
-                !Regex.IsMatch(pending, @"[.!?](?:[\""”»’')\]]*)$") &&
-                pendingBounds.Length > 0 &&
-                pendingUnion.Height <= pendingBounds.Max(r => r.Height) * 1.6)
+                !Regex.IsMatch(paragraph, @"[.!?](?:[\""”»’')\]]*)$") &&
+                paragraphBounds.Length > 0 &&
+                paragraphUnion.Height <= paragraphBounds.Max(r => r.Height) * 1.6)
                 return new DirectSentence(
-                    Regex.Replace(pending, @"\s+", " ").Trim(), full);
+                    Regex.Replace(paragraph, @"\s+", " ").Trim(), full);
 
             var enclosing = cursor.Clone();
             enclosing.ExpandToEnclosingUnit(Automation.Text.TextUnit.Format);

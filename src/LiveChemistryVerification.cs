@@ -176,7 +176,7 @@ internal static class LiveChemistryVerification
                 "; audio bytes=" +
                 (audio.Length - beforePointerAudio));
             async IAsyncEnumerable<BufferedText> StreamSentencesAsync(
-                int maxSentences,
+                int limit,
                 int total,
                 [System.Runtime.CompilerServices.EnumeratorCancellation]
                 CancellationToken ct)

@@ -34,7 +34,7 @@ internal sealed partial class MainWindow : Window
             StopExperience();
             var fd = new FixRun();
             // The selection must still be the one that was corrected before anything is written over it.
-            void ApplyFix()
+            void EnsureSelectionUnchanged()
             {
                 if (fd.word != null)
                 {
@@ -124,7 +124,7 @@ internal sealed partial class MainWindow : Window
                 Array.IndexOf(Environment.GetCommandLineArgs(), "--verify-word-delay") >= 0)
                 await Task.Delay(15000, _backendLifetime.Token);
             failedStage = "kontrol af markering";
-            ApplyFix();
+            EnsureSelectionUnchanged();
             if (fd.corrected != fd.text && fd.word != null)
             {
                 failedStage = "indsættelse/word";
@@ -165,9 +165,9 @@ internal sealed partial class MainWindow : Window
                             throw new InvalidOperationException(
                                 "Slip genvejstasterne, og prøv Fix igen.");
                         await Task.Delay(30);
-                        ApplyFix();
+                        EnsureSelectionUnchanged();
                     }
-                    ApplyFix();
+                    EnsureSelectionUnchanged();
                     if (NativeMethods.GetClipboardSequenceNumber() != clipboardSequence)
                         throw new InvalidOperationException(
                             "Udklipsholderen blev ændret. Markér teksten igen, og prøv Fix.");

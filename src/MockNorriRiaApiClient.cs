@@ -28,7 +28,7 @@ internal sealed class MockNorriRiaApiClient : INorriRiaApiClient
         if(DeniedCode is not null)
             throw new NorriRiaApiException(DeniedCode, null, false, null);
     }
-    private void Device(string token)
+    private void CheckDevice(string token)
     {
         if(token != "mock-device") throw new NorriRiaApiException("AUTH_FAILED", null, false, null);
     }
@@ -46,7 +46,7 @@ internal sealed class MockNorriRiaApiClient : INorriRiaApiClient
     public Task<BootstrapResponse> BootstrapAsync(InstallRequest request, string? deviceToken, CancellationToken cancellation)
     {
         Check(cancellation);
-        if(deviceToken is not null) Device(deviceToken);
+        if(deviceToken is not null) CheckDevice(deviceToken);
         BootstrapCalls++;
         return Task.FromResult(new BootstrapResponse
         {
@@ -93,7 +93,7 @@ internal sealed class MockNorriRiaApiClient : INorriRiaApiClient
     public Task<ReadSessionResponse> ReadSessionAsync(ReadRequest request, string? token, Guid key, CancellationToken cancellation)
     {
         Check(cancellation);
-        if(token is not null) Device(token);
+        if(token is not null) CheckDevice(token);
         ReadSessions++;
         if(token is null && RemainingDkk <= 0) throw new NorriRiaApiException("DEMO_EXHAUSTED", null, false, null);
         if(request.VoiceId != "mock-voice") throw new NorriRiaApiException("VOICE_NOT_ALLOWED", null, false, null);
@@ -122,7 +122,7 @@ internal sealed class MockNorriRiaApiClient : INorriRiaApiClient
         });
     }
     public Task<ScribeSessionResponse> ScribeSessionAsync(DeviceRequest request,string token,Guid key,CancellationToken cancellation){
-        Check(cancellation);Device(token);
+        Check(cancellation);CheckDevice(token);
         return Task.FromResult(new ScribeSessionResponse{
             SessionId=Guid.NewGuid().ToString(),Type="scribe",Provider="elevenlabs",
             TokenType="realtime_scribe",Token="mock-token",
@@ -155,7 +155,7 @@ internal sealed class MockNorriRiaApiClient : INorriRiaApiClient
         BatchCalls++;
         if(UsageFailureCode is not null)
             throw new NorriRiaApiException(UsageFailureCode, null, true, null);
-        if(token is not null) Device(token);
+        if(token is not null) CheckDevice(token);
         int created = 0;
         foreach(var report in request.Reports)
             if(_recorded.Add(report.ClientRef)) { BatchReports.Add(report); created++; }
@@ -165,7 +165,7 @@ internal sealed class MockNorriRiaApiClient : INorriRiaApiClient
     public Task<HeartbeatResponse> HeartbeatAsync(InstallRequest request, string token, CancellationToken cancellation)
     {
         Check(cancellation);
-        Device(token);
+        CheckDevice(token);
         return Task.FromResult(new HeartbeatResponse { Status = "active", SchoolStatus = "trial" });
     }
 }

@@ -37,13 +37,13 @@ internal sealed class OpenAiRealtimeTextClient(Func<Uri, string, CancellationTok
             if (config.Instructions is not null) payload["instructions"] = config.Instructions;
             if (config.MaxOutputTokens > 0) payload["max_output_tokens"] = config.MaxOutputTokens;
             await JsonSocket.Send(_socket, new { type = "session.update", session = payload }, timeout.Token);
-            string? t;
+            string? type;
             do
             {
                 var message = await Event(timeoutMs, timeout.Token);
-                t = message.GetProperty("type").GetString();
-                if (t == "error") throw JsonSocket.ProviderError(message);
-            } while (t != "session.updated");
+                type = message.GetProperty("type").GetString();
+                if (type == "error") throw JsonSocket.ProviderError(message);
+            } while (type != "session.updated");
         }
         catch { Abort(); throw; }
     }

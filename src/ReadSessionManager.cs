@@ -359,15 +359,15 @@ internal sealed class ReadSessionManager(
 			_current = active;
 			generation = ++_generation;
 		}
-		ReadUsageLedger? lease = null;
+		ReadUsageLedger? ledger = null;
 		ReadSessionResponse? session = null;
 		try
 		{
 			session = await Session(installId, credential, bootstrap,
 				voice, pace, active.Token);
-			lease = usage.BeginReading(session.SessionId!, credential, installId,
+			ledger = usage.BeginReading(session.SessionId!, credential, installId,
 				session.UsageReporting!);
-			session.Openai!.ReceivedUsage.Clear(); lease.BeginOpenAiUsage();
+			session.Openai!.ReceivedUsage.Clear(); ledger.BeginOpenAiUsage();
 			var result = new StringBuilder();
 			await foreach (string fragment in openai.FixTextAsync(text,
 				session.Openai, session.Streaming!.ProviderTimeoutMs, active.Token))
@@ -386,8 +386,8 @@ internal sealed class ReadSessionManager(
 			try
 			{
 				if (session?.Openai?.ReceivedUsage.TryGetValue("total_tokens", out long tokens) == true)
-					lease?.OpenAiUsage(tokens);
-				lease?.Complete();
+					ledger?.OpenAiUsage(tokens);
+				ledger?.Complete();
 			}
 			finally
 			{
@@ -403,7 +403,7 @@ internal sealed class ReadSessionManager(
 	{
 		string pending = "";
 		Action? marker = null;
-		bool markerMatching = false;
+		bool inLongToken = false;
 		await foreach (BufferedText item in source.WithCancellation(token))
 		{
 			// A new marker flushes the held-back text with its own marker first.
@@ -414,7 +414,7 @@ internal sealed class ReadSessionManager(
 					yield return part;
 				pending = "";
 				marker = null;
-				markerMatching = false;
+				inLongToken = false;
 			}
 
 			string spoken = pending + item.Text;
@@ -422,18 +422,18 @@ internal sealed class ReadSessionManager(
 			pending = "";
 			marker = null;
 			int readable = 0;
-			if (markerMatching)
+			if (inLongToken)
 			{
 				while (readable < spoken.Length && IsTokenCharacter(spoken[readable]))
 					readable++;
-				markerMatching = readable == spoken.Length;
+				inLongToken = readable == spoken.Length;
 			}
 			int split = spoken.Length;
-			if (!item.CompleteSentence && !item.FlushBoundary && !markerMatching)
+			if (!item.CompleteSentence && !item.FlushBoundary && !inLongToken)
 			{
 				while (split > readable && IsTokenCharacter(spoken[split - 1])) split--;
 				// A long unspaced tail is not held back any longer.
-				if (spoken.Length - split > 64) { markerMatching = true; split = spoken.Length; }
+				if (spoken.Length - split > 64) { inLongToken = true; split = spoken.Length; }
 				else if (split < spoken.Length)
 				{
 					pending = spoken[split..];
@@ -441,14 +441,14 @@ internal sealed class ReadSessionManager(
 				}
 			}
 			if (spoken.Length == 0) { marker = next; continue; }
-			string prepared = markerMatching && readable == 0 ? spoken
+			string prepared = inLongToken && readable == 0 ? spoken
 				: readable > 0 ? spoken[..readable] + ChemicalFormulaReader.Prepare(spoken[readable..])
 				: ChemicalFormulaReader.Prepare(spoken);
 			foreach (BufferedText part in SplitSpeech(prepared, limit,
 				next, item.CompleteSentence && pending.Length == 0,
 				item.FlushBoundary && pending.Length == 0))
 				yield return part;
-			if (item.CompleteSentence || item.FlushBoundary) markerMatching = false;
+			if (item.CompleteSentence || item.FlushBoundary) inLongToken = false;
 		}
 
 		if (pending.Length > 0)

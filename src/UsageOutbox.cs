@@ -278,21 +278,21 @@ WHERE ready=1 AND blocked_code IS NULL AND owner=$owner ORDER BY created_ms,clie
                     if (!reader.IsDBNull(5))
                     {
                         using var document = JsonDocument.Parse(reader.GetString(5));
-                        var roundedUp = (double)document.RootElement.GetProperty("duration_ms").GetDouble() / 1000;
+                        var durationSeconds = document.RootElement.GetProperty("duration_ms").GetDouble() / 1000;
                         if (document.RootElement.TryGetProperty("provider_usage", out var usage) && usage.TryGetProperty("elevenlabs", out var eleven) &&
                             eleven.TryGetProperty("audio_duration_seconds", out var provider) && provider.TryGetDouble(out var seconds))
-                            roundedUp = seconds; // Exact provider media length; the separate round-up remains the transport fallback.
-                        audio = (long)Math.Ceiling(Math.Max(0, roundedUp));
+                            durationSeconds = seconds; // Exact provider media length; the separate round-up remains the transport fallback.
+                        audio = (long)Math.Ceiling(Math.Max(0, durationSeconds));
                     }
-                    var refreshCandidate = reader.GetInt32(3) != 0;
-                    var bucket = reader.IsDBNull(8) || refreshCandidate ? null : reader.GetString(8);
+                    var openaiUsageIncomplete = reader.GetInt32(3) != 0;
+                    var bucket = reader.IsDBNull(8) || openaiUsageIncomplete ? null : reader.GetString(8);
                     rows.Add((new UsageBatchReport
                     {
                         ReadSessionId = bucket is null ? reader.GetString(0) : null,
                         UsageBucketId = bucket,
                         OpenaiTokens = reader.GetInt64(1),
                         TtsCharacters = reader.GetInt64(2),
-                        OpenaiUsageIncomplete = refreshCandidate,
+                        OpenaiUsageIncomplete = openaiUsageIncomplete,
                         ClientRef = reader.GetString(4),
                         ScribeSeconds = audio,
                     }, reader.GetInt32(7) != 0, reader.GetString(0), reader.GetInt64(9)));
@@ -301,7 +301,7 @@ WHERE ready=1 AND blocked_code IS NULL AND owner=$owner ORDER BY created_ms,clie
             var reports = new List<UsageBatchReport>();
             foreach (var group in rows.GroupBy(row => (row.Report.UsageBucketId, row.Report.ReadSessionId, row.Report.ScribeSeconds is not null,
                 // Incomplete OpenAI usage has no stable canonical group; never persist a count summed across rows.
-                refreshCandidate: row.IsScribe || row.Report.OpenaiUsageIncomplete ? row.Report.ClientRef : null)).Take(limit))
+                ungroupedRef: row.IsScribe || row.Report.OpenaiUsageIncomplete ? row.Report.ClientRef : null)).Take(limit))
             {
                 var first = group.First().Report;
                 if (group.First().IsScribe) { reports.Add(first); continue; }

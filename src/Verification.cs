@@ -119,8 +119,8 @@ internal static class Verification
                 var paragraphTarget = PointerReader.SelectOcrTarget(lines, bounds, IntPtr.Zero,
                     (int)first.Words[0].Bounds.Left + 3, (int)first.Bounds.Top + 3,
                     ReadingKind.Paragraph);
-                var danger = lines.First(line => line.Text.StartsWith("Prøven er todelt"));
-                var pickedParagraph = Rect.Union(first.Bounds, danger.Bounds);
+                var lastPickedLine = lines.First(line => line.Text.StartsWith("Prøven er todelt"));
+                var pickedParagraph = Rect.Union(first.Bounds, lastPickedLine.Bounds);
                 var autoTarget = PointerReader.SelectOcrTarget(lines, bounds, IntPtr.Zero,
                     (int)first.Words[0].Bounds.Left + 3, (int)first.Bounds.Top + 3,
                     ReadingKind.Paragraph, true, pickedParagraph);
@@ -167,13 +167,13 @@ internal static class Verification
             if (imageIndex >= 0 && imageIndex + 1 < commandLine.Length)
             {
                 using var image = new System.Drawing.Bitmap(commandLine[imageIndex + 1]);
-                var collectionOcr = new OcrService();
-                var lines = collectionOcr.RecognizeLinesAsync(image).GetAwaiter().GetResult();
-                var collection = PointerReader.SelectOcrTarget(lines,
+                var pdfOcr = new OcrService();
+                var lines = pdfOcr.RecognizeLinesAsync(image).GetAwaiter().GetResult();
+                var pdfTarget = PointerReader.SelectOcrTarget(lines,
                     new System.Drawing.Rectangle(0, 0, image.Width, image.Height),
                     IntPtr.Zero, 300, 606, ReadingKind.Paragraph);
-                Check(collection != null && collection.Text.Contains("skitse af grafen")
-                    && !collection.Text.Contains("Delprøven") && !collection.Text.Contains("Opgave 1"),
+                Check(pdfTarget != null && pdfTarget.Text.Contains("skitse af grafen")
+                    && !pdfTarget.Text.Contains("Delprøven") && !pdfTarget.Text.Contains("Opgave 1"),
                     "Noahs PDF-billede: Opgave 2 læses uden sidens top/Opgave 1", report);
             }
         }

@@ -242,8 +242,8 @@ internal sealed class PointerReader : IPointerReader
                                 true);
                         }
                     }
-                    var bounds2 = range.GetBoundingRectangles();
-                    var paragraphBounds = bounds2.Length == 0 ? wordBounds : bounds2.Aggregate((a, b) => Rect.Union(a, b));
+                    var paragraphRectangles = range.GetBoundingRectangles();
+                    var paragraphBounds = paragraphRectangles.Length == 0 ? wordBounds : paragraphRectangles.Aggregate((a, b) => Rect.Union(a, b));
                     var wholeDocument = range.CompareEndpoints(TextPatternRangeEndpoint.Start, textPattern.DocumentRange, TextPatternRangeEndpoint.Start) == 0
                         && range.CompareEndpoints(TextPatternRangeEndpoint.End, textPattern.DocumentRange, TextPatternRangeEndpoint.End) == 0;
                     if (IsOverBroadParagraph(text, paragraphBounds, wordBounds, wholeDocument))

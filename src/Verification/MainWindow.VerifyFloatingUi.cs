@@ -185,9 +185,9 @@ internal sealed partial class MainWindow
             expander.Collapse();
             Require(_settingsSpeedButtons.Length == 3,
                 "Hastighedsvælgeren findes i Indstillinger");
-            var updatesPanel = Visuals<System.Windows.Controls.Expander>(
+            var shortcutsPanel = Visuals<System.Windows.Controls.Expander>(
                 (FrameworkElement)settings.Content!).Single();
-            updatesPanel.IsExpanded = true;
+            shortcutsPanel.IsExpanded = true;
             settings.UpdateLayout();
             var expandedSettings = string.Join("\n",
                 Visuals<System.Windows.Controls.TextBlock>((FrameworkElement)settings.Content!).Select(text => text.Text));
@@ -197,9 +197,9 @@ internal sealed partial class MainWindow
                 && !Visuals<Controls.PasswordBox>((FrameworkElement)settings.Content!).Any()
                 && Visuals<System.Windows.Controls.CheckBox>((FrameworkElement)settings.Content!).Count() == 1,
                 "Indstillinger indeholder stemmevalg og oplæsning efter retning, uden nøgler eller modelvalg");
-            var directionCheckbox = Visuals<System.Windows.Controls.CheckBox>(
+            var readAfterCorrectionCheckbox = Visuals<System.Windows.Controls.CheckBox>(
                 (FrameworkElement)settings.Content!).Single();
-            Require(directionCheckbox.IsChecked == _settings.ReadAfterSpellingCorrection
+            Require(readAfterCorrectionCheckbox.IsChecked == _settings.ReadAfterSpellingCorrection
                     && ProgramSettings.FromLines([]).ReadAfterSpellingCorrection
                     && !ProgramSettings.FromLines(["ReadAfterSpellingCorrection=False"]).ReadAfterSpellingCorrection,
                 "Oplæsning efter retning er slået til som standard og gemt fravalg respekteres");
@@ -214,7 +214,7 @@ internal sealed partial class MainWindow
                 && typeof(ProgramSettings).GetProperty("SpeechEngine") is null
                 && typeof(ProgramSettings).GetProperty("OpenRouterModel") is null,
                 "Gamle motor/modelvalg ignoreres; stemme og tempo bevares");
-            updatesPanel.IsExpanded = false;
+            shortcutsPanel.IsExpanded = false;
             settings.UpdateLayout();
             var settingsScroller = (System.Windows.Controls.ScrollViewer)settings.Content;
             var originalHeight = settings.Height;
