@@ -95,7 +95,7 @@ internal sealed partial class MainWindow
         overlay.KeyDown += (_, e) => { if (e.Key == Key.Escape) overlay.Close(); };
         overlay.Closed += (_, _) => selected.TrySetResult(null);
         overlay.Show();
-        NativeMethods.ActivateSettingsWindow(new System.Windows.Interop.WindowInteropHelper(overlay).Handle);
+        NativeMethods.BringToForeground(new System.Windows.Interop.WindowInteropHelper(overlay).Handle);
         overlay.Activate();
         return selected.Task;
     }

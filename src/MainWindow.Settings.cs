@@ -315,7 +315,7 @@ internal sealed partial class MainWindow : Window
 
         window.Topmost = true;
         window.Show();
-        NativeMethods.ActivateSettingsWindow(new System.Windows.Interop.WindowInteropHelper(window).Handle);
+        NativeMethods.BringToForeground(new System.Windows.Interop.WindowInteropHelper(window).Handle);
         _ = window.Activate();
         window.Focus();
         window.Dispatcher.BeginInvoke(

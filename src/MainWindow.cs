@@ -247,7 +247,7 @@ internal sealed partial class MainWindow : Window
             actions.Children.Add(retry);
         }
         window.Show();
-        NativeMethods.ActivateSettingsWindow(new System.Windows.Interop.WindowInteropHelper(window).Handle);
+        NativeMethods.BringToForeground(new System.Windows.Interop.WindowInteropHelper(window).Handle);
         window.Activate();
     }
 
@@ -370,7 +370,7 @@ internal sealed partial class MainWindow : Window
             if (ReferenceEquals(_activationWindow, window)) _activationWindow = null;
         };
         window.Show();
-        NativeMethods.ActivateSettingsWindow(new System.Windows.Interop.WindowInteropHelper(window).Handle);
+        NativeMethods.BringToForeground(new System.Windows.Interop.WindowInteropHelper(window).Handle);
         window.Activate();
         _activationEmail.Focus();
         if (_activationPending) ScheduleActivationPoll(30);

@@ -60,7 +60,7 @@ internal static class NativeMethods
     }
 
     /// <summary>Brings the window to the foreground although another program holds it (its input is attached for the switch).</summary>
-    internal static void ActivateSettingsWindow(IntPtr hWnd)
+    internal static void BringToForeground(IntPtr hWnd)
     {
         uint current = GetCurrentThreadId(), foreground = GetWindowThreadProcessId(GetForegroundWindow(), out _);
         bool attached = foreground != 0 && foreground != current && AttachThreadInput(current, foreground, true);
