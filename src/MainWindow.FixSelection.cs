@@ -359,7 +359,7 @@ internal sealed partial class MainWindow : Window
         _installingUpdate = true;
         try
         {
-            ReleaseInfo release = _pendingUpdate;
+            UpdateRelease release = _pendingUpdate;
             string packagePath = _updatePackage;
             if (!await Task.Run(() => UpdateClient.VerifyInstaller(release, packagePath)))
             {

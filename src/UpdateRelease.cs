@@ -2,7 +2,6 @@ namespace ScreenReaderTool;
 
 /// <summary>
 /// One release of NorriRia as the update manifest describes it (snake_case JSON, see <see cref="UpdateClient"/>).
-/// The project file makes ReleaseInfo another name for this type.
 /// </summary>
 internal sealed class UpdateRelease
 {
