@@ -32,42 +32,42 @@ internal sealed partial class MainWindow : Window
         try
         {
             StopExperience();
-            var fd = new FixRun();
+            var run = new FixRun();
             // The selection must still be the one that was corrected before anything is written over it.
             void EnsureSelectionUnchanged()
             {
-                if (fd.word != null)
+                if (run.word != null)
                 {
-                    fd.word.Validate();
+                    run.word.Validate();
                     return;
                 }
-                TextPatternRange[] current = fd.pattern!.GetSelection();
-                if (NativeMethods.GetForegroundWindow() != fd.window || current.Length != 1 ||
-                    !System.Windows.Automation.Automation.Compare(AutomationElement.FocusedElement, fd.focus!) ||
-                    current[0].CompareEndpoints(TextPatternRangeEndpoint.Start, fd.selected!, TextPatternRangeEndpoint.Start) != 0 ||
-                    current[0].CompareEndpoints(TextPatternRangeEndpoint.End, fd.selected!, TextPatternRangeEndpoint.End) != 0 ||
-                    fd.selected!.GetText(3001) != fd.text)
+                TextPatternRange[] current = run.pattern!.GetSelection();
+                if (NativeMethods.GetForegroundWindow() != run.window || current.Length != 1 ||
+                    !System.Windows.Automation.Automation.Compare(AutomationElement.FocusedElement, run.focus!) ||
+                    current[0].CompareEndpoints(TextPatternRangeEndpoint.Start, run.selected!, TextPatternRangeEndpoint.Start) != 0 ||
+                    current[0].CompareEndpoints(TextPatternRangeEndpoint.End, run.selected!, TextPatternRangeEndpoint.End) != 0 ||
+                    run.selected!.GetText(3001) != run.text)
                     throw new InvalidOperationException("Markeringen blev ændret. Markér teksten igen, og prøv Ret stavning.");
             }
-            fd.generation = _readingGeneration;
-            fd.window = NativeMethods.GetForegroundWindow();
+            run.generation = _readingGeneration;
+            run.window = NativeMethods.GetForegroundWindow();
             failedStage = "markering/word";
-            fd.word = Array.IndexOf(Environment.GetCommandLineArgs(), "--verify-word-fix") >= 0 &&
+            run.word = Array.IndexOf(Environment.GetCommandLineArgs(), "--verify-word-fix") >= 0 &&
                 Array.IndexOf(Environment.GetCommandLineArgs(), "--verify-word-uia") >= 0
-                ? null : WordSpellingSelection.TryCapture(fd.window);
+                ? null : WordSpellingSelection.TryCapture(run.window);
             try
             {
-            if (fd.word != null)
-                fd.text = fd.word.Text;
+            if (run.word != null)
+                run.text = run.word.Text;
             else
             {
             failedStage = "markering/fokus";
-            fd.focus = AutomationElement.FocusedElement;
-            if (fd.window == IntPtr.Zero || fd.focus == null ||
-                fd.focus.Current.IsPassword || !fd.focus.Current.IsEnabled)
+            run.focus = AutomationElement.FocusedElement;
+            if (run.window == IntPtr.Zero || run.focus == null ||
+                run.focus.Current.IsPassword || !run.focus.Current.IsEnabled)
                 throw new InvalidOperationException(
                     "Markér tekst i et skrivefelt, og tryk Fix.");
-            AutomationElement candidate = fd.focus;
+            AutomationElement candidate = run.focus;
             failedStage = "markering/tekstmoenster";
             object? textPatternObject = null;
             for (int depth = 0; candidate != null && depth < 6; depth++)
@@ -76,7 +76,7 @@ internal sealed partial class MainWindow : Window
                     break;
                 AutomationElement? parent = TreeWalker.ControlViewWalker.GetParent(candidate);
                 if (parent == null || parent.Current.ControlType == ControlType.Window ||
-                    parent.Current.ProcessId != fd.focus.Current.ProcessId)
+                    parent.Current.ProcessId != run.focus.Current.ProcessId)
                     break;
                 candidate = parent;
             }
@@ -86,25 +86,25 @@ internal sealed partial class MainWindow : Window
             if (candidate!.TryGetCurrentPattern(ValuePattern.Pattern, out var valuePatternObject) &&
                 ((ValuePattern)valuePatternObject!).Current.IsReadOnly)
                 throw new InvalidOperationException("Tekstfeltet kan ikke redigeres.");
-            fd.pattern = (TextPattern)textPatternObject;
+            run.pattern = (TextPattern)textPatternObject;
             failedStage = "markering/getselection";
-            TextPatternRange[] selections = fd.pattern.GetSelection();
+            TextPatternRange[] selections = run.pattern.GetSelection();
             if (selections.Length != 1)
                 throw new InvalidOperationException("Markér én tekst, og tryk Fix.");
-            fd.selected = selections[0].Clone();
+            run.selected = selections[0].Clone();
             failedStage = "markering/readonly";
-            if (fd.selected.GetAttributeValue(TextPattern.IsReadOnlyAttribute) is bool readOnly && readOnly)
+            if (run.selected.GetAttributeValue(TextPattern.IsReadOnlyAttribute) is bool readOnly && readOnly)
                 throw new InvalidOperationException("Tekstfeltet kan ikke redigeres.");
             failedStage = "markering/gettext";
-            fd.text = fd.selected.GetText(3001);
+            run.text = run.selected.GetText(3001);
             }
-            if (string.IsNullOrWhiteSpace(fd.text))
+            if (string.IsNullOrWhiteSpace(run.text))
                 throw new InvalidOperationException("Markér den tekst, du vil rette.");
-            if (fd.text.Length > 3000)
+            if (run.text.Length > 3000)
                 throw new InvalidOperationException("Markér højst 3.000 tegn ad gangen.");
-            verificationFacts = $"Path={(fd.word != null ? "Word" : "UIA")}\n" +
-                $"InputChars={fd.text.Length}\n" +
-                $"InputCR={fd.text.Split('\r').Length - 1}\nInputLF={fd.text.Split('\n').Length - 1}\n";
+            verificationFacts = $"Path={(run.word != null ? "Word" : "UIA")}\n" +
+                $"InputChars={run.text.Length}\n" +
+                $"InputCR={run.text.Split('\r').Length - 1}\nInputLF={run.text.Split('\n').Length - 1}\n";
             if (UseLegacyPipeline)
                 throw new InvalidOperationException("Fix kræver NorriRia-forbindelsen.");
             failedStage = "forbindelse";
@@ -115,23 +115,23 @@ internal sealed partial class MainWindow : Window
                 throw new InvalidOperationException("NorriRia-forbindelsen er ikke klar.");
             ShowExperienceStatus("Fixer stavning …");
             failedStage = "rettelse";
-            fd.corrected = await _reader.FixAsync(_identity.InstallId, _deviceToken, _bootstrap,
-                GetElevenLabsVoiceId(), GetElevenLabsPacingMode(), fd.text, _backendLifetime.Token);
-            verificationFacts += $"OutputChars={fd.corrected.Length}\n" +
-                $"OutputCR={fd.corrected.Split('\r').Length - 1}\n" +
-                $"OutputLF={fd.corrected.Split('\n').Length - 1}\n";
+            run.corrected = await _reader.FixAsync(_identity.InstallId, _deviceToken, _bootstrap,
+                GetElevenLabsVoiceId(), GetElevenLabsPacingMode(), run.text, _backendLifetime.Token);
+            verificationFacts += $"OutputChars={run.corrected.Length}\n" +
+                $"OutputCR={run.corrected.Split('\r').Length - 1}\n" +
+                $"OutputLF={run.corrected.Split('\n').Length - 1}\n";
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "--verify-word-fix") >= 0 &&
                 Array.IndexOf(Environment.GetCommandLineArgs(), "--verify-word-delay") >= 0)
                 await Task.Delay(15000, _backendLifetime.Token);
             failedStage = "kontrol af markering";
             EnsureSelectionUnchanged();
-            if (fd.corrected != fd.text && fd.word != null)
+            if (run.corrected != run.text && run.word != null)
             {
                 failedStage = "indsættelse/word";
-                fd.word.Replace(fd.corrected);
+                run.word.Replace(run.corrected);
                 corrected = true;
             }
-            else if (fd.corrected != fd.text)
+            else if (run.corrected != run.text)
             {
                 failedStage = "udklipsholder";
                 var oldClipboard = await RetryFixClipboardAsync(() =>
@@ -151,7 +151,7 @@ internal sealed partial class MainWindow : Window
                 });
                 await RetryFixClipboardAsync(() =>
                 {
-                    Clipboard.SetText(fd.corrected);
+                    Clipboard.SetText(run.corrected);
                     return true;
                 });
                 int clipboardSequence = NativeMethods.GetClipboardSequenceNumber();
@@ -195,18 +195,18 @@ internal sealed partial class MainWindow : Window
                 }
             }
             corrected = true;
-            if (fd.generation != _readingGeneration)
+            if (run.generation != _readingGeneration)
                 throw new OperationCanceledException();
             ShowExperienceStatus("Stavningen er rettet · fortryd med Ctrl + Z.");
             failedStage = "oplæsning";
             if (_settings.ReadAfterSpellingCorrection)
             {
-                await ReadBackendAsync(null, fd.corrected, ++_readingGeneration,
+                await ReadBackendAsync(null, run.corrected, ++_readingGeneration,
                     _backendLifetime.Token);
             }
             completed = true;
             }
-            finally { fd.word?.Dispose(); }
+            finally { run.word?.Dispose(); }
         }
         catch (OperationCanceledException)
         {
